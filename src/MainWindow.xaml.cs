@@ -867,10 +867,10 @@ namespace EventLogTimesheet
             }
 
             // Example: 8:00 plus 7:30 gives 930 minutes, shown as "15:30". A sum of zero shows
-            // nothing.
+            // nothing. The sign is written once in front, so -30 minutes shows as "-0:30".
             if (isExecute && totalNum != 0)
             {
-                statusSelectTime.Text = (totalNum / 60).ToString("0")
+                statusSelectTime.Text = (totalNum < 0 ? "-" : "") + (Math.Abs(totalNum) / 60).ToString("0")
                     + ":" + (Math.Abs(totalNum) % 60).ToString("00");
             }
         }
@@ -2281,7 +2281,7 @@ namespace EventLogTimesheet
                 // A license that cannot be decrypted or read throws, and the catch shows the
                 // unregistered message.
                 DateTime kigen = SettingsManager.GetLicenseKigen(
-                    ClassEncrypt.DecryptString(settings!.LicenseKey, "YOUR_LICENSE_SEED"));
+                    ClassEncrypt.DecryptString(settings!.LicenseKey, ""));
                 // The date 9999/12/31 marks a license without an expiry date, so no expiry line is
                 // shown.
                 if (kigen != new DateTime(9999, 12, 31))
@@ -2549,7 +2549,7 @@ namespace EventLogTimesheet
             try
             {
                 DateTime kigen = SettingsManager.GetLicenseKigen(
-                    ClassEncrypt.DecryptString(settings!.LicenseKey, "YOUR_LICENSE_SEED"));
+                    ClassEncrypt.DecryptString(settings!.LicenseKey, ""));
                 // Only warns when the license has expired. The caller decides separately whether
                 // the export is allowed.
                 if (DateTime.Now > kigen)
