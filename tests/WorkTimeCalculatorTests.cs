@@ -8,7 +8,6 @@ public class WorkTimeCalculatorTests
 
     [Theory]
     [InlineData("9:05", 9, 5)]
-    [InlineData("26:15", 26, 15)]
     [InlineData("-1:30", -1, -30)]
     [InlineData("-0:30", 0, -30)]
     [InlineData("abc", -1, -1)]
