@@ -54,6 +54,17 @@ public static class WorkTimeCalculator
         return hour * 60 + minute + (hour < kyokaijikan ? MinutesPerDay : 0);
     }
 
+    /// <summary>The first numOfKyukei breaks in logical minutes; unset breaks (-1) are skipped.</summary>
+    private static IEnumerable<(int Start, int End)> Breaks(int numOfKyukei, KyukeiStruct[] kyukei, int kyokaijikan)
+    {
+        for (int i = 0; i < numOfKyukei && i < kyukei.Length; i++)
+        {
+            int bs = ToLogicalMinutes(kyukei[i].startHour, kyukei[i].startMinute, kyokaijikan);
+            int be = ToLogicalMinutes(kyukei[i].endHour, kyukei[i].endMinute, kyokaijikan);
+            if (bs >= 0 && be >= 0) yield return (bs, be);
+        }
+    }
+
     /// <summary>
     /// Rounds a start up and an end down to the interval, then moves a start inside a break to
     /// its end and an end inside a break to its start.
@@ -63,11 +74,8 @@ public static class WorkTimeCalculator
         if (interval > 1)
             minutes = (isStart ? minutes + interval - 1 : minutes) / interval * interval;
 
-        for (int i = 0; i < numOfKyukei && i < kyukei.Length; i++)
+        foreach (var (bs, be) in Breaks(numOfKyukei, kyukei, kyokaijikan))
         {
-            int bs = ToLogicalMinutes(kyukei[i].startHour, kyukei[i].startMinute, kyokaijikan);
-            int be = ToLogicalMinutes(kyukei[i].endHour, kyukei[i].endMinute, kyokaijikan);
-            if (bs < 0 || be < 0) continue;
             if (isStart && bs <= minutes && minutes < be) minutes = be;
             else if (!isStart && bs < minutes && minutes <= be) minutes = bs;
         }
@@ -102,13 +110,8 @@ public static class WorkTimeCalculator
         e = RoundTime(e, false, numOfKyukei, kyukei, interval, kyokaijikan);
 
         int worked = e - s;
-        for (int i = 0; i < numOfKyukei && i < kyukei.Length; i++)
-        {
-            int bs = ToLogicalMinutes(kyukei[i].startHour, kyukei[i].startMinute, kyokaijikan);
-            int be = ToLogicalMinutes(kyukei[i].endHour, kyukei[i].endMinute, kyokaijikan);
-            if (bs < 0 || be < 0) continue;
+        foreach (var (bs, be) in Breaks(numOfKyukei, kyukei, kyokaijikan))
             worked -= Math.Max(0, Math.Min(e, be) - Math.Max(s, bs));
-        }
         worked = Math.Max(0, worked);
         return $"{worked / 60}:{worked % 60:00}";
     }
@@ -128,8 +131,8 @@ public static class WorkTimeCalculator
     /// </summary>
     public static string GetKyokaijikanByTime(string time, int kyokaijikan)
     {
-        if (TryParse(time, out int h, out _) && h >= 24 && h - 24 < kyokaijikan)
-            return (h - 24) + ":" + GetMinuteStr(time);
+        if (TryParse(time, out int h, out int m) && h >= 24 && h - 24 < kyokaijikan)
+            return $"{h - 24}:{m:00}";
         return time;
     }
 }
