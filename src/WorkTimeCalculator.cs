@@ -67,10 +67,12 @@ public static class WorkTimeCalculator
 
     /// <summary>
     /// Rounds a start up and an end down to the interval, then moves a start inside a break to
-    /// its end and an end inside a break to its start.
+    /// its end and an end inside a break to its start. A start on a break's end or an end on a
+    /// break's start, where such a move puts it, stays, so rounding a rounded time keeps it.
     /// </summary>
     private static int RoundTime(int minutes, bool isStart, int numOfKyukei, KyukeiStruct[] kyukei, int interval, int kyokaijikan)
     {
+        if (Breaks(numOfKyukei, kyukei, kyokaijikan).Any(b => minutes == (isStart ? b.End : b.Start))) return minutes;
         if (interval > 1)
             minutes = (isStart ? minutes + interval - 1 : minutes) / interval * interval;
 
@@ -102,9 +104,9 @@ public static class WorkTimeCalculator
         int s = ToLogicalMinutes(sh, sm, kyokaijikan);
         int e = ToLogicalMinutes(eh, em, kyokaijikan);
         if (s < 0 || e < 0) return "";
-        // An end still earlier than the start lies on the next day. This is decided before
-        // rounding, which can bring a short span's end before its start.
-        if (e < s) e += MinutesPerDay;
+        // An end 12 hours or more before the start lies on the next day. A smaller crossing is
+        // left by rounding or a break and works 0:00.
+        if (s - e >= MinutesPerDay / 2) e += MinutesPerDay;
 
         s = RoundTime(s, true, numOfKyukei, kyukei, interval, kyokaijikan);
         e = RoundTime(e, false, numOfKyukei, kyukei, interval, kyokaijikan);

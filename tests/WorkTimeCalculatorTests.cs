@@ -59,6 +59,27 @@ public class WorkTimeCalculatorTests
     }
 
     [Theory]
+    [InlineData("9:10", "9:10", 15, "0:00")]
+    [InlineData("12:10", "12:30", 1, "0:00")]
+    public void GetJitsudoTime_OfShownTimesThatCrossWorksNothing(string start, string end, int interval, string expected)
+    {
+        // As the grid does: round the times, then compute from the rounded pair.
+        string s = WorkTimeCalculator.ChangeTimeInterval(start, true, 1, Lunch, interval, 7);
+        string e = WorkTimeCalculator.ChangeTimeInterval(end, false, 1, Lunch, interval, 7);
+        Assert.Equal(expected, WorkTimeCalculator.GetJitsudoTime(s, e, 1, Lunch, interval, 7));
+    }
+
+    [Fact]
+    public void GetJitsudoTime_OfAStartMovedOutOfABreakIsTheShownSpan()
+    {
+        var shortLunch = new[] { new KyukeiStruct { startHour = 12, startMinute = 0, endHour = 12, endMinute = 45 } };
+        string s = WorkTimeCalculator.ChangeTimeInterval("12:10", true, 1, shortLunch, 30, 7);
+        Assert.Equal("12:45", s);
+        Assert.Equal(s, WorkTimeCalculator.ChangeTimeInterval(s, true, 1, shortLunch, 30, 7));
+        Assert.Equal("5:15", WorkTimeCalculator.GetJitsudoTime(s, "18:00", 1, shortLunch, 30, 7));
+    }
+
+    [Theory]
     [InlineData("9:15", "1:15")]
     [InlineData("7:30", "-0:30")]
     [InlineData("bad", "")]
