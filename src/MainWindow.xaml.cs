@@ -882,6 +882,9 @@ namespace EventLogTimesheet
         /// <summary>PreviewKeyDownイベント処理</summary>
         private void DataGrid_PreviewKeyDown(object sender, KeyEventArgs e)
         {
+            // Keys typed in a cell being edited belong to its editor: Delete deletes a character
+            // and Escape cancels the edit.
+            if (e.OriginalSource is TextBox) return;
             switch (e.Key)
             {
                 // Only start and end times are blanked, and the edited flags and the saved values
@@ -946,8 +949,10 @@ namespace EventLogTimesheet
         private void DataGrid_BeginningEdit(object? sender, DataGridBeginningEditEventArgs e)
         {
             int col = e.Column.DisplayIndex;
-            // Date and weekday come from the calendar and are never editable.
-            if (col == (int)WorkDayItem.Columns.Date || col == (int)WorkDayItem.Columns.DayOfWeek)
+            // Date and weekday come from the calendar and are never editable. The holiday box is
+            // saved by its own click handler, and an edit of its cell would save an empty value.
+            if (col == (int)WorkDayItem.Columns.Date || col == (int)WorkDayItem.Columns.DayOfWeek ||
+                col == (int)WorkDayItem.Columns.Holiday)
                 e.Cancel = true;
         }
 
@@ -2049,17 +2054,19 @@ namespace EventLogTimesheet
                 if (kyokaijikan != settings.Kyokaijikan || isEvIdFlagBk != settings.EventIdFlg)
                 {
                     await LoadEventLogAsync();
-                    await ReloadLogCountIfVisibleAsync();
                 }
                 else
                 {
                     // Other setting changes only need the rows rebuilt and recalculated from the
-                    // log data already loaded.
+                    // log data already loaded. The rows' period can change, so the counts are
+                    // stale as after a load.
                     dataChangeFlg = true;
                     PopulateDataGrid();
                     GetWorkingTime();
                     dataChangeFlg = false;
+                    logCountLoaded = false;
                 }
+                await ReloadLogCountIfVisibleAsync();
                 UpdateLogCountStatusMessage();
             }
         }
