@@ -1,6 +1,8 @@
 using EventLogTimesheet;
 using Xunit;
 
+// The language is global, so the tests that depend on it run one at a time.
+[Collection("Language")]
 public class LocalizationHelperTests
 {
     [Fact]

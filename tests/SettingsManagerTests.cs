@@ -1,0 +1,85 @@
+using System.Collections.ObjectModel;
+using EventLogTimesheet;
+using Xunit;
+
+public class SettingsManagerTests : IDisposable
+{
+    private static readonly KyukeiStruct Lunch = new() { startHour = 12, startMinute = 0, endHour = 12, endMinute = 45 };
+    private readonly string dir = Directory.CreateTempSubdirectory().FullName;
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    private SettingsManager Read(string name)
+    {
+        var settings = new SettingsManager(Path.Combine(dir, name));
+        settings.ReadSettings();
+        return settings;
+    }
+
+    /// <summary>Settings with one break, the interval and a department name.</summary>
+    private SettingsManager Edited(string name, int interval)
+    {
+        var settings = Read(name);
+        settings.NumOfKyukei = 1;
+        settings.KyukeiTime[0] = Lunch;
+        settings.IntervalTime = interval;
+        settings.ExcelItem[0].value = "Sales";
+        return settings;
+    }
+
+    private static ObservableCollection<WorkDayItem> Rows(params int[] days) =>
+        new(days.Select(d => new WorkDayItem { Date = new DateTime(2025, 4, d), StartTime = "", EndTime = "" }));
+
+    [Fact]
+    public void SaveSettings_ThenReadSettings_KeepsTheSettings()
+    {
+        var settings = Edited("user.xml", 15);
+        settings.Kyokaijikan = 5;
+        settings.Kaisibi = 21;
+        settings.SaveSettings();
+
+        var read = Read("user.xml");
+        Assert.Equal(1, read.NumOfKyukei);
+        Assert.Equal(Lunch, read.KyukeiTime[0]);
+        Assert.Equal((15, 5, 21), (read.IntervalTime, read.Kyokaijikan, read.Kaisibi));
+        Assert.Equal("Sales", read.GetExcelItemValue(SettingsManager.ExcelItemDepartment));
+    }
+
+    [Fact]
+    public void ShareableSettings_CarryTheRulesButNoItemValue_AndRefuseAPersonalFile()
+    {
+        var settings = Edited("user.xml", 30);
+        string shared = Path.Combine(dir, "shared.xml");
+        settings.ExportShareableSettings(shared);
+
+        var other = Read("other.xml");
+        Assert.True(other.ImportShareableSettings(shared));
+        Assert.Equal(Lunch, other.KyukeiTime[0]);
+        Assert.Equal(30, other.IntervalTime);
+        Assert.Equal("", other.GetExcelItemValue(SettingsManager.ExcelItemDepartment));
+        Assert.False(other.ImportShareableSettings(Path.Combine(dir, "user.xml")));
+    }
+
+    [Fact]
+    public void ModifySave_ThenModifyLoad_SetsTheEditsUntilTheDayIsDeleted()
+    {
+        var settings = Read("user.xml");
+        var day = Rows(2)[0];
+        settings.ModifySave(day, (int)WorkDayItem.Columns.EndTime, "19:15");
+        settings.ModifySave(day, (int)WorkDayItem.Columns.EndTime, "25:30");
+        settings.ModifySave(day, (int)WorkDayItem.Columns.ActualHours, "9:00");
+        settings.ModifySave(day, (int)WorkDayItem.Columns.Remarks, "visit");
+
+        var rows = Rows(2, 3);
+        settings.ModifyLoad(rows, new KinmuStruct[1]);
+        Assert.Equal(("19:15", true), (rows[0].EndTime, rows[0].IsEndTimeEdited));
+        Assert.Equal(("9:00", true), (rows[0].ActualHours, rows[0].IsActualHoursEdited));
+        Assert.Equal("visit", rows[0].Remarks);
+        Assert.Equal("", rows[1].EndTime);
+
+        Assert.True(settings.DeleteXmlDataItem(day.Date));
+        rows = Rows(2);
+        settings.ModifyLoad(rows, new KinmuStruct[1]);
+        Assert.Equal(("", null), (rows[0].EndTime, rows[0].Remarks));
+    }
+}
