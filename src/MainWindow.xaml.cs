@@ -362,6 +362,13 @@ namespace EventLogTimesheet
                         kinmu = new KinmuStruct[1];
                     }
                 }
+                // After a successful read each day's times are kept, so a day that the log later
+                // drops still shows them. Saving them is a licensed option of the settings dialog.
+                else if (!cts.Token.IsCancellationRequested && settings.SaveOldEventlogFlg &&
+                         settings.CheckLicense(App.IsStoreApp))
+                {
+                    settings.SaveSyuttaikin(kinmu);
+                }
 
                 // A cancelled load leaves the grid as it was and does not recalculate.
                 if (cts.Token.IsCancellationRequested)

@@ -1238,6 +1238,46 @@ namespace EventLogTimesheet
             doc.Save(SettingFile);
         }
 
+        /// <summary>
+        /// イベントログの出退勤を保存する。ログから消えた日も表示できるよう、読み込みのたびに書き足す。
+        /// ModifySave と同じ Data/Year/Month/Day に書き、既にある start / end（修正値や保存済みの値）は上書きしない。
+        /// </summary>
+        public void SaveSyuttaikin(KinmuStruct[] kinmu)
+        {
+            if (!File.Exists(SettingFile)) return;
+            XmlDocument doc = new XmlDocument();
+            doc.Load(SettingFile);
+            XmlElement root = doc.DocumentElement;
+            if (root == null) return;
+            XmlNode dataNode = root.SelectSingleNode("Data[not(@*)]") ?? root.AppendChild(doc.CreateElement("Data"));
+
+            foreach (KinmuStruct day in kinmu)
+            {
+                if (!System.DateTime.TryParseExact(day.date, "yyyy/MM/dd",
+                        System.Globalization.CultureInfo.InvariantCulture,
+                        System.Globalization.DateTimeStyles.None, out System.DateTime date))
+                    continue;
+                XmlNode monthNode = GetValueNode(GetValueNode(dataNode, "Year", date.Year), "Month", date.Month);
+                XmlElement dayNode = (XmlElement)GetValueNode(monthNode, "Day", date.Day);
+                // 最初の日は出勤、最後の日は退勤が無い。退勤は表示と同じ形で保存する（25:45 → 1:45）
+                if (day.syukkin != null && !dayNode.HasAttribute("start"))
+                    dayNode.SetAttribute("start", day.syukkin);
+                if (day.taikin != null && !dayNode.HasAttribute("end"))
+                    dayNode.SetAttribute("end", WorkTimeCalculator.GetKyokaijikanByTime(day.taikin, Kyokaijikan));
+            }
+            doc.Save(SettingFile);
+        }
+
+        // value 属性が一致する子要素。無ければ作成する
+        private static XmlNode GetValueNode(XmlNode parent, string name, int value)
+        {
+            XmlNode node = parent.SelectSingleNode($"{name}[@value='{value}']");
+            if (node != null) return node;
+            XmlElement element = parent.OwnerDocument.CreateElement(name);
+            element.SetAttribute("value", value.ToString());
+            return parent.AppendChild(element);
+        }
+
         // ------------------------------------------------------------------
         // ライセンス情報
         // ------------------------------------------------------------------

@@ -82,4 +82,25 @@ public class SettingsManagerTests : IDisposable
         settings.ModifyLoad(rows, new KinmuStruct[1]);
         Assert.Equal(("", null), (rows[0].EndTime, rows[0].Remarks));
     }
+
+    [Fact]
+    public void SaveSyuttaikin_KeepsTheLogTimesForDaysTheLogDropsButNeverAnEdit()
+    {
+        var settings = Read("user.xml");
+        settings.SaveOldEventlogFlg = true;
+        settings.ModifySave(Rows(3)[0], (int)WorkDayItem.Columns.StartTime, "8:00");
+        settings.SaveSyuttaikin(new[]
+        {
+            new KinmuStruct { date = "2025/04/02", syukkin = "9:05", taikin = "25:45" },
+            new KinmuStruct { date = "2025/04/03", syukkin = "8:50", taikin = "17:10" },
+            new KinmuStruct(),
+        });
+
+        // The log now starts on the 3rd, which has no start of its own.
+        var rows = Rows(2, 3);
+        rows[1].EndTime = "17:10";
+        settings.ModifyLoad(rows, new[] { new KinmuStruct { date = "2025/04/03", taikin = "17:10" }, new KinmuStruct() });
+        Assert.Equal(("9:05", "1:45", true), (rows[0].StartTime, rows[0].EndTime, rows[0].IsOldData));
+        Assert.Equal(("8:00", true, false), (rows[1].StartTime, rows[1].IsStartTimeEdited, rows[1].IsEndTimeEdited));
+    }
 }
