@@ -178,46 +178,42 @@ namespace EventLogTimesheet
             return await Task.Run(() =>
             {
                 var result = new Dictionary<DateTime, int[]>();
-                try
+                // Kept at one hour or more so the query window always extends past both ends
+                // of the date range.
+                var kyokai = Math.Max(kyokaijikan, 1);
+                // These are local times. The window is widened by kyokai hours on each side to
+                // catch events whose logical day differs from their calendar day, and the
+                // exact filtering happens per record below.
+                var utcStart = startDate.Date.AddHours(-kyokai);
+                var utcEnd = endDate.Date.AddDays(1).AddHours(kyokai);
+                var query = GetQueryWithTimeRange(eventIdFlg, eventIds, utcStart.ToUniversalTime(), utcEnd.ToUniversalTime());
+
+                using var reader = new EventLogReader(new EventLogQuery(EventSection, PathType.LogName, query));
+                EventRecord? record;
+                while ((record = reader.ReadEvent()) != null)
                 {
-                    // Kept at one hour or more so the query window always extends past both ends
-                    // of the date range.
-                    var kyokai = Math.Max(kyokaijikan, 1);
-                    // These are local times. The window is widened by kyokai hours on each side to
-                    // catch events whose logical day differs from their calendar day, and the
-                    // exact filtering happens per record below.
-                    var utcStart = startDate.Date.AddHours(-kyokai);
-                    var utcEnd = endDate.Date.AddDays(1).AddHours(kyokai);
-                    var query = GetQueryWithTimeRange(eventIdFlg, eventIds, utcStart.ToUniversalTime(), utcEnd.ToUniversalTime());
-
-                    using var reader = new EventLogReader(new EventLogQuery(EventSection, PathType.LogName, query));
-                    EventRecord? record;
-                    while ((record = reader.ReadEvent()) != null)
+                    using (record)
                     {
-                        using (record)
-                        {
-                            if (record.TimeCreated == null) continue;
-                            var utc = record.TimeCreated.Value;
-                            var local = utc.ToLocalTime();
-                            var logicalDate = local.Date;
-                            // Before hour kyokaijikan an event counts toward the previous day. A
-                            // value of 0 disables the shift.
-                            if (kyokaijikan > 0 && local.Hour < kyokaijikan)
-                                logicalDate = logicalDate.AddDays(-1);
-                            if (logicalDate < startDate.Date || logicalDate > endDate.Date) continue;
+                        if (record.TimeCreated == null) continue;
+                        var utc = record.TimeCreated.Value;
+                        var local = utc.ToLocalTime();
+                        var logicalDate = local.Date;
+                        // Before hour kyokaijikan an event counts toward the previous day. A
+                        // value of 0 disables the shift.
+                        if (kyokaijikan > 0 && local.Hour < kyokaijikan)
+                            logicalDate = logicalDate.AddDays(-1);
+                        if (logicalDate < startDate.Date || logicalDate > endDate.Date) continue;
 
-                            if (!result.TryGetValue(logicalDate, out var arr))
-                            {
-                                arr = new int[24];
-                                result[logicalDate] = arr;
-                            }
-                            // Counts are bucketed by local clock hour (0–23), not by offset from
-                            // the logical day's start.
-                            arr[local.Hour]++;
+                        if (!result.TryGetValue(logicalDate, out var arr))
+                        {
+                            arr = new int[24];
+                            result[logicalDate] = arr;
                         }
+                        // Counts are bucketed by local clock hour (0–23), not by offset from
+                        // the logical day's start.
+                        arr[local.Hour]++;
                     }
                 }
-                catch (Exception) { }
                 return result;
             });
         }
@@ -227,33 +223,29 @@ namespace EventLogTimesheet
             return await Task.Run(() =>
             {
                 var result = new List<DateTime>();
-                try
-                {
-                    var kyokai = kyokaijikan;
-                    // The logical day runs from kyokai o'clock on this date until kyokai o'clock
-                    // the next day, in local time.
-                    var utcStart = date.Date.AddHours(kyokai);
-                    var utcEnd = date.Date.AddDays(1).AddHours(kyokai);
-                    var query = GetQueryWithTimeRange(eventIdFlg, eventIds, utcStart.ToUniversalTime(), utcEnd.ToUniversalTime());
+                var kyokai = kyokaijikan;
+                // The logical day runs from kyokai o'clock on this date until kyokai o'clock
+                // the next day, in local time.
+                var utcStart = date.Date.AddHours(kyokai);
+                var utcEnd = date.Date.AddDays(1).AddHours(kyokai);
+                var query = GetQueryWithTimeRange(eventIdFlg, eventIds, utcStart.ToUniversalTime(), utcEnd.ToUniversalTime());
 
-                    using var reader = new EventLogReader(new EventLogQuery(EventSection, PathType.LogName, query));
-                    EventRecord? record;
-                    while ((record = reader.ReadEvent()) != null)
+                using var reader = new EventLogReader(new EventLogQuery(EventSection, PathType.LogName, query));
+                EventRecord? record;
+                while ((record = reader.ReadEvent()) != null)
+                {
+                    using (record)
                     {
-                        using (record)
-                        {
-                            if (record.TimeCreated == null) continue;
-                            var utc = record.TimeCreated.Value;
-                            var local = utc.ToLocalTime();
-                            // Compared in local time against the same window, so the returned list
-                            // holds local times only.
-                            if (local >= utcStart && local < utcEnd)
-                                result.Add(local);
-                        }
+                        if (record.TimeCreated == null) continue;
+                        var utc = record.TimeCreated.Value;
+                        var local = utc.ToLocalTime();
+                        // Compared in local time against the same window, so the returned list
+                        // holds local times only.
+                        if (local >= utcStart && local < utcEnd)
+                            result.Add(local);
                     }
-                    result.Sort();
                 }
-                catch (Exception) { }
+                result.Sort();
                 return result;
             });
         }

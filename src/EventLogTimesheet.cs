@@ -132,8 +132,10 @@ namespace EventLogTimesheet
                 // 新しい場所にコピー
                 Directory.CreateDirectory(newPath);
                 // Any exception in the copy is caught below and returns false. The app then keeps
-                // starting without a restart.
-                CopyDirectoryContents(oldPath, newPath);
+                // starting without a restart. The partial copy is removed so the next start tries
+                // again.
+                try { CopyDirectoryContents(oldPath, newPath); }
+                catch { Directory.Delete(newPath, true); throw; }
 
                 // 旧フォルダを削除
                 try { Directory.Delete(oldPath, true); } catch { }

@@ -126,175 +126,179 @@ namespace EventLogTimesheet
                 throw new FileNotFoundException(Resources.ErrorExcelTemplate);
             }
 
-            using (var workbook = new XLWorkbook(path))
+            // The temp copy is removed whether the export succeeds or fails.
+            try
             {
-                progress?.Report(20);
-                IXLWorksheet? settingSheet = workbook.Worksheets.FirstOrDefault(s => s.Name == "setting");
-                IXLWorksheet? KinmuSheet = workbook.Worksheets.FirstOrDefault(s => s.Name == "勤務表");
-
-                // The embedded template ships Japanese labels; translate them to the UI locale.
-                // A user-supplied template keeps its own labels.
-                if (isNewTemplate)
+                using (var workbook = new XLWorkbook(path))
                 {
-                    LocalizeKinmuLabels(KinmuSheet);
-                }
+                    progress?.Report(20);
+                    IXLWorksheet? settingSheet = workbook.Worksheets.FirstOrDefault(s => s.Name == "setting");
+                    IXLWorksheet? KinmuSheet = workbook.Worksheets.FirstOrDefault(s => s.Name == "勤務表");
 
-                // Find the end of the mapping block in the setting sheet: the first blank row,
-                // with an upper limit of 50 rows.
-                int settingEnd = 1;
-                // The scan stops at row 49 even without a blank row, so at most 48 mapping rows
-                // (1-48) are processed. Rows 49 and later are ignored.
-                for (; settingEnd < 50; settingEnd++)
-                {
-                    // settingSheet and KinmuSheet are dereferenced without a null check; a
-                    // template lacking a sheet named "setting" or "勤務表" throws a
-                    // NullReferenceException here or further down.
-                    if (settingSheet.Cell(settingEnd, 1).Value.ToString().Trim().Length == 0) break;
-                }
-
-                for (int i = 1; i < settingEnd; i++)
-                {
-                    var item = settingSheet.Cell(i, 1).Value.ToString();
-                    if (item.Trim().Length == 0) break;
-                    var address = settingSheet.Cell(i, 2).Value.ToString();
-                    // Column 2 holds an A1-style address on the 勤務表 sheet; per-day keys write one
-                    // row per item downward from it, so the address must leave room for
-                    // items.Count rows.
-                    IXLRange range = KinmuSheet.Range(address);
-                    switch (item)
+                    // The embedded template ships Japanese labels; translate them to the UI locale.
+                    // A user-supplied template keeps its own labels.
+                    if (isNewTemplate)
                     {
-                        case "年":
-                            range.Value = viewYear + Resources.ExcelYearSuffix;
-                            break;
-                        case "月":
-                            range.Value = viewMonth + Resources.ExcelMonthSuffix;
-                            break;
-                        case "休":
-                            for (int j = 0; j < items.Count; j++)
-                            {
-                                if (items[j].Holiday)
+                        LocalizeKinmuLabels(KinmuSheet);
+                    }
+
+                    // Find the end of the mapping block in the setting sheet: the first blank row,
+                    // with an upper limit of 50 rows.
+                    int settingEnd = 1;
+                    // The scan stops at row 49 even without a blank row, so at most 48 mapping rows
+                    // (1-48) are processed. Rows 49 and later are ignored.
+                    for (; settingEnd < 50; settingEnd++)
+                    {
+                        // settingSheet and KinmuSheet are dereferenced without a null check; a
+                        // template lacking a sheet named "setting" or "勤務表" throws a
+                        // NullReferenceException here or further down.
+                        if (settingSheet.Cell(settingEnd, 1).Value.ToString().Trim().Length == 0) break;
+                    }
+
+                    for (int i = 1; i < settingEnd; i++)
+                    {
+                        var item = settingSheet.Cell(i, 1).Value.ToString();
+                        if (item.Trim().Length == 0) break;
+                        var address = settingSheet.Cell(i, 2).Value.ToString();
+                        // Column 2 holds an A1-style address on the 勤務表 sheet; per-day keys write one
+                        // row per item downward from it, so the address must leave room for
+                        // items.Count rows.
+                        IXLRange range = KinmuSheet.Range(address);
+                        switch (item)
+                        {
+                            case "年":
+                                range.Value = viewYear + Resources.ExcelYearSuffix;
+                                break;
+                            case "月":
+                                range.Value = viewMonth + Resources.ExcelMonthSuffix;
+                                break;
+                            case "休":
+                                for (int j = 0; j < items.Count; j++)
                                 {
-                                    GetOffsetRange(range, j, 0).Value = "■";
+                                    if (items[j].Holiday)
+                                    {
+                                        GetOffsetRange(range, j, 0).Value = "■";
+                                    }
                                 }
-                            }
-                            break;
-                        case "日":
-                            bool next = false;
-                            for (int j = 0; j < items.Count; j++)
-                            {
-                                IXLRange r = GetOffsetRange(range, j, 0);
-                                string ds = items[j].DateStr ?? "";
-                                // The flag is set from the first row whose date ends in "01" and
-                                // stays set, but it is not read again here; every row still gets
-                                // the same DateStr value.
-                                if (next || (ds.Length >= 2 && ds.Substring(ds.Length - 2, 2) == "01")) next = true;
-                                r.Value = items[j].DateStr;
-                            }
-
-                            break;
-                        case "曜日":
-                            for (int j = 0; j < items.Count; j++)
-                            {
-                                GetOffsetRange(range, j, 0).Value = items[j].DayOfWeek;
-                            }
-                            break;
-                        case "出勤":
-                            for (int j = 0; j < items.Count; j++)
-                            {
-                                GetOffsetRange(range, j, 0).Value = items[j].StartTime ?? "";
-                            }
-                            break;
-                        case "退勤":
-                            for (int j = 0; j < items.Count; j++)
-                            {
-                                GetOffsetRange(range, j, 0).Value = items[j].EndTime ?? "";
-                            }
-                            break;
-                        case "実働":
-                            for (int j = 0; j < items.Count; j++)
-                            {
-                                GetOffsetRange(range, j, 0).Value = items[j].ActualHours ?? "";
-                            }
-                            break;
-                        case "残業":
-                            for (int j = 0; j < items.Count; j++)
-                            {
-                                GetOffsetRange(range, j, 0).Value = items[j].Overtime ?? "";
-                            }
-                            break;
-                        case "備考":
-                            for (int j = 0; j < items.Count; j++)
-                            {
-                                GetOffsetRange(range, j, 0).Value = items[j].Remarks ?? "";
-                            }
-                            break;
-                        case "実働合計":
-                            range.Value = totalJitsudo;
-                            break;
-                        case "残業合計":
-                            range.Value = totalZangyo;
-                            break;
-                        default:
-                            // Any key not handled above is looked up among the user's configured
-                            // Excel items; the first match wins and an unmatched key leaves the
-                            // range untouched.
-                            for(int j = 0; j < settings.NumOfExcelItems; j++)
-                            {
-                                if (settings.ExcelItem[j].itemName == item)
+                                break;
+                            case "日":
+                                bool next = false;
+                                for (int j = 0; j < items.Count; j++)
                                 {
-                                    range.Value = settings.ExcelItem[j].value;
-                                    break;
+                                    IXLRange r = GetOffsetRange(range, j, 0);
+                                    string ds = items[j].DateStr ?? "";
+                                    // The flag is set from the first row whose date ends in "01" and
+                                    // stays set, but it is not read again here; every row still gets
+                                    // the same DateStr value.
+                                    if (next || (ds.Length >= 2 && ds.Substring(ds.Length - 2, 2) == "01")) next = true;
+                                    r.Value = items[j].DateStr;
                                 }
-                            }
-                            break;
+
+                                break;
+                            case "曜日":
+                                for (int j = 0; j < items.Count; j++)
+                                {
+                                    GetOffsetRange(range, j, 0).Value = items[j].DayOfWeek;
+                                }
+                                break;
+                            case "出勤":
+                                for (int j = 0; j < items.Count; j++)
+                                {
+                                    GetOffsetRange(range, j, 0).Value = items[j].StartTime ?? "";
+                                }
+                                break;
+                            case "退勤":
+                                for (int j = 0; j < items.Count; j++)
+                                {
+                                    GetOffsetRange(range, j, 0).Value = items[j].EndTime ?? "";
+                                }
+                                break;
+                            case "実働":
+                                for (int j = 0; j < items.Count; j++)
+                                {
+                                    GetOffsetRange(range, j, 0).Value = items[j].ActualHours ?? "";
+                                }
+                                break;
+                            case "残業":
+                                for (int j = 0; j < items.Count; j++)
+                                {
+                                    GetOffsetRange(range, j, 0).Value = items[j].Overtime ?? "";
+                                }
+                                break;
+                            case "備考":
+                                for (int j = 0; j < items.Count; j++)
+                                {
+                                    GetOffsetRange(range, j, 0).Value = items[j].Remarks ?? "";
+                                }
+                                break;
+                            case "実働合計":
+                                range.Value = totalJitsudo;
+                                break;
+                            case "残業合計":
+                                range.Value = totalZangyo;
+                                break;
+                            default:
+                                // Any key not handled above is looked up among the user's configured
+                                // Excel items; the first match wins and an unmatched key leaves the
+                                // range untouched.
+                                for(int j = 0; j < settings.NumOfExcelItems; j++)
+                                {
+                                    if (settings.ExcelItem[j].itemName == item)
+                                    {
+                                        range.Value = settings.ExcelItem[j].value;
+                                        break;
+                                    }
+                                }
+                                break;
+                        }
+                        // First 20 % of total progress is template prep; the remaining 80 % maps
+                        // onto the number of setting rows.
+                        progress?.Report(80 / settingEnd * i + 20);
                     }
-                    // First 20 % of total progress is template prep; the remaining 80 % maps
-                    // onto the number of setting rows.
-                    progress?.Report(80 / settingEnd * i + 20);
-                }
-                progress?.Report(100);
+                    progress?.Report(100);
 
-                // Hide the mapping column on the 勤務表 sheet and remove the setting sheet.
-                KinmuSheet.Columns("A").Hide();
-                settingSheet.Delete();
+                    // Hide the mapping column on the 勤務表 sheet and remove the setting sheet.
+                    KinmuSheet.Columns("A").Hide();
+                    settingSheet.Delete();
 
-                // Rename the 勤務表 sheet to the localized name only for the embedded template.
-                if (isNewTemplate)
-                {
-                    var localizedSheetName = Resources.ExcelSheetKinmu;
-                    if (!string.IsNullOrWhiteSpace(localizedSheetName) &&
-                        localizedSheetName != KinmuSheet.Name)
+                    // Rename the 勤務表 sheet to the localized name only for the embedded template.
+                    if (isNewTemplate)
                     {
-                        // Renaming can throw on an invalid or duplicate sheet name; the template
-                        // name is then kept and the export continues.
-                        try { KinmuSheet.Name = localizedSheetName; } catch { }
+                        var localizedSheetName = Resources.ExcelSheetKinmu;
+                        if (!string.IsNullOrWhiteSpace(localizedSheetName) &&
+                            localizedSheetName != KinmuSheet.Name)
+                        {
+                            // Renaming can throw on an invalid or duplicate sheet name; the template
+                            // name is then kept and the export continues.
+                            try { KinmuSheet.Name = localizedSheetName; } catch { }
+                        }
                     }
-                }
 
-                if (!settings.CheckLicense(isStoreApp))
-                {
-                    // About one export in four gets the trial banner in B1; the B40 mark and sheet
-                    // protection below apply every time.
-                    if (new Random().Next(4) == 0)
+                    if (!settings.CheckLicense(isStoreApp))
                     {
-                        var markCell = KinmuSheet.Cell("B1");
-                        markCell.Value = Resources.LicenseTrialPeriod;
-                        markCell.Style.Font.FontSize = 9;
-                        markCell.Style.Font.FontColor = XLColor.Red;
-                        markCell.Style.Font.Bold = true;
+                        // About one export in four gets the trial banner in B1; the B40 mark and sheet
+                        // protection below apply every time.
+                        if (new Random().Next(4) == 0)
+                        {
+                            var markCell = KinmuSheet.Cell("B1");
+                            markCell.Value = Resources.LicenseTrialPeriod;
+                            markCell.Style.Font.FontSize = 9;
+                            markCell.Style.Font.FontColor = XLColor.Red;
+                            markCell.Style.Font.Bold = true;
+                        }
+
+                        KinmuSheet.Cell("B40").Value = Resources.LicenseUnregisteredMark;
+                        var dateString = DateTime.Now.ToString("yyyyMMddHHmm");
+                        // The protection password is the current time down to the minute, so it
+                        // differs between exports.
+                        KinmuSheet.Protect(dateString, XLProtectionAlgorithm.Algorithm.SimpleHash);
                     }
 
-                    KinmuSheet.Cell("B40").Value = Resources.LicenseUnregisteredMark;
-                    var dateString = DateTime.Now.ToString("yyyyMMddHHmm");
-                    // The protection password is the current time down to the minute, so it
-                    // differs between exports.
-                    KinmuSheet.Protect(dateString, XLProtectionAlgorithm.Algorithm.SimpleHash);
+                    workbook.SaveAs(fileName);
                 }
-
-                workbook.SaveAs(fileName);
-
-                // The temp copy is removed only after SaveAs succeeds; an exception earlier leaves
-                // it in the temp folder.
+            }
+            finally
+            {
                 try
                 {
                     if (File.Exists(path))
@@ -387,44 +391,50 @@ namespace EventLogTimesheet
                 {
                     var cols2 = new List<string>();
 
-                    // Columns are emitted in this fixed order regardless of the order in
-                    // CsvColumn, while the header follows CsvColumn. A reordered setting therefore
-                    // mislabels data. Substring matching also means a key containing another key
-                    // selects both.
-                    if (csvColumn.IndexOf("休日フラグ") >= 0)
+                    // Columns are emitted in the order of CsvColumn, as the header is. A key that is
+                    // not known here gets an empty column under its heading.
+                    foreach (var col in cols)
                     {
-                        cols2.Add(EscapeCsvField(items[i].Holiday.ToString()));
-                    }
-                    if (csvColumn.IndexOf("日付") >= 0)
-                    {
-                        string ds = items[i].DateStr ?? "";
-                        if (ds.Length >= 5 && ds.Substring(3, 2) == "01")
+                        string key = col.Trim();
+                        if (key == "休日フラグ")
                         {
-                            next = true;
+                            cols2.Add(EscapeCsvField(items[i].Holiday.ToString()));
                         }
-                        // DateStr has no year; the year prefix is the caller-supplied window bound.
-                        string year2 = next ? yearE.ToString("0000/") : yearS.ToString("0000/");
-                        cols2.Add(EscapeCsvField(year2 + ds));
-                    }
-                    if (csvColumn.IndexOf("出勤時間") >= 0)
-                    {
-                        cols2.Add(EscapeCsvField(items[i].StartTime ?? ""));
-                    }
-                    if (csvColumn.IndexOf("退勤時間") >= 0)
-                    {
-                        cols2.Add(EscapeCsvField(items[i].EndTime ?? ""));
-                    }
-                    if (csvColumn.IndexOf("実働時間") >= 0)
-                    {
-                        cols2.Add(EscapeCsvField(items[i].ActualHours ?? ""));
-                    }
-                    if (csvColumn.IndexOf("残業時間") >= 0)
-                    {
-                        cols2.Add(EscapeCsvField(items[i].Overtime ?? ""));
-                    }
-                    if (csvColumn.IndexOf("備考") >= 0)
-                    {
-                        cols2.Add(EscapeCsvField(items[i].Remarks ?? ""));
+                        else if (key == "日付")
+                        {
+                            string ds = items[i].DateStr ?? "";
+                            if (ds.Length >= 5 && ds.Substring(3, 2) == "01")
+                            {
+                                next = true;
+                            }
+                            // DateStr has no year; the year prefix is the caller-supplied window bound.
+                            string year2 = next ? yearE.ToString("0000/") : yearS.ToString("0000/");
+                            cols2.Add(EscapeCsvField(year2 + ds));
+                        }
+                        else if (key == "出勤時間")
+                        {
+                            cols2.Add(EscapeCsvField(items[i].StartTime ?? ""));
+                        }
+                        else if (key == "退勤時間")
+                        {
+                            cols2.Add(EscapeCsvField(items[i].EndTime ?? ""));
+                        }
+                        else if (key == "実働時間")
+                        {
+                            cols2.Add(EscapeCsvField(items[i].ActualHours ?? ""));
+                        }
+                        else if (key == "残業時間")
+                        {
+                            cols2.Add(EscapeCsvField(items[i].Overtime ?? ""));
+                        }
+                        else if (key == "備考")
+                        {
+                            cols2.Add(EscapeCsvField(items[i].Remarks ?? ""));
+                        }
+                        else
+                        {
+                            cols2.Add("");
+                        }
                     }
 
                     sb.Append(string.Join(",", cols2));
@@ -452,10 +462,8 @@ namespace EventLogTimesheet
             {
                 csvEncoding = new System.Text.UTF8Encoding(true);
             }
-            // append: true adds to an existing file, so exporting twice to the same name
-            // concatenates two CSVs, each with its own header; a BOM is written only when the file
-            // starts empty.
-            using (StreamWriter sw = new StreamWriter(fileName, true, csvEncoding))
+            // append: false replaces an existing file that the save dialog confirmed.
+            using (StreamWriter sw = new StreamWriter(fileName, false, csvEncoding))
             {
                 sw.Write(sb.ToString());
             }

@@ -339,6 +339,8 @@ namespace EventLogTimesheet
             menuExport.IsEnabled = false;
 
             cts = new CancellationTokenSource();
+            // Kept so that a cancelled load leaves the rows' log times as they were.
+            var kinmuBk = kinmu;
             // Progress<T> was created on the UI thread, so its callback updates the bar there.
             var progress = new Progress<int>(v => progressBar.Value = v);
 
@@ -373,6 +375,7 @@ namespace EventLogTimesheet
                 // A cancelled load leaves the grid as it was and does not recalculate.
                 if (cts.Token.IsCancellationRequested)
                 {
+                    kinmu = kinmuBk;
                     statusMessage.Text = Properties.Resources.StatusCancelled;
                     progressBar.Visibility = Visibility.Hidden;
                     return;
@@ -395,8 +398,10 @@ namespace EventLogTimesheet
             finally
             {
                 progressBar.Visibility = Visibility.Hidden;
-                // Restores the status line that the loading message replaced.
-                UpdateLogCountStatusMessage();
+                // Restores the status line that the loading message replaced, unless it tells of
+                // a cancel.
+                if (!cts.Token.IsCancellationRequested)
+                    UpdateLogCountStatusMessage();
                 menuExport.IsEnabled = true;
             }
         }
@@ -2043,6 +2048,7 @@ namespace EventLogTimesheet
             // again, not just the rows rebuilt.
             int kyokaijikan = settings!.Kyokaijikan;
             bool isEvIdFlagBk = settings.EventIdFlg;
+            string evIdsBk = settings.EventIds;
             string languageBefore = settings.Language ?? "";
 
             var setting = new SettingWindow(settings);
@@ -2058,7 +2064,8 @@ namespace EventLogTimesheet
                     LocalizationHelper.Initialize(languageAfter);
                     ApplyLocalization();
                 }
-                if (kyokaijikan != settings.Kyokaijikan || isEvIdFlagBk != settings.EventIdFlg)
+                if (kyokaijikan != settings.Kyokaijikan || isEvIdFlagBk != settings.EventIdFlg ||
+                    (settings.EventIdFlg && evIdsBk != settings.EventIds))
                 {
                     await LoadEventLogAsync();
                 }

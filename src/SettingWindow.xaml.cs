@@ -328,8 +328,8 @@ public partial class SettingWindow : Window
     private void BtnOK_Click(object sender, RoutedEventArgs e)
     {
         // 休憩時間の保存
-        settings.NumOfKyukei = breakTimeItems.Count;
-        // At most 10 break slots are written.
+        // At most 10 break slots are written, and the count stored matches them.
+        settings.NumOfKyukei = Math.Min(breakTimeItems.Count, SettingsManager.MaxKyukeiTime);
         for (int i = 0; i < breakTimeItems.Count && i < 10; i++)
         {
             if (!string.IsNullOrEmpty(breakTimeItems[i].Start) && !string.IsNullOrEmpty(breakTimeItems[i].End)

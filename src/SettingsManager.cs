@@ -196,7 +196,7 @@ namespace EventLogTimesheet
             {
                 ExcelBaseFile = null;
                 XmlNode node1 = root.GetElementsByTagName("Excel")[0];
-                for (int i = 0; i < node1.Attributes.Count; i++)
+                for (int i = 0; node1 != null && i < node1.Attributes.Count; i++)
                 {
                     if (node1.Attributes[i].Name == "file")
                         ExcelBaseFile = node1.Attributes[i].Value;
@@ -1159,8 +1159,10 @@ namespace EventLogTimesheet
                 yearNode = yearNodeList[i];
                 for (int j = 0; j < yearNode.Attributes.Count; j++)
                 {
+                    // As in ModifySave, only a Year under a Data node without attributes counts.
                     if (yearNode.Attributes[j].Name == "value" &&
-                        yearNode.Attributes[j].Value == yyyy.ToString())
+                        yearNode.Attributes[j].Value == yyyy.ToString() &&
+                        yearNode.ParentNode.Attributes.Count == 0)
                     {
                         yearFound = true;
                         break;

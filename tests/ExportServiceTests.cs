@@ -39,6 +39,19 @@ public class ExportServiceTests : IDisposable
     }
 
     [Fact]
+    public void ExportCsv_ReplacesAnExistingFileWithColumnsInTheSettingOrder()
+    {
+        string file = Path.Combine(dir, "t.csv");
+        ExportService.ExportCsv(file, Days, "16:00", "0:00", 2025, 2025, settings, false);
+        settings.CsvColumn = "備考,unknown,日付";
+        ExportService.ExportCsv(file, Days, "16:00", "0:00", 2025, 2025, settings, false);
+
+        var lines = File.ReadAllLines(file);
+        Assert.Equal($"{Resources.SettingCsvRemarks},unknown,{Resources.SettingCsvDate}", lines[0]);
+        Assert.Equal("\"visit, Osaka\",,2025/04/01", lines[1]);
+    }
+
+    [Fact]
     public void ExportExcel_FromTheEmbeddedTemplateFillsTheDaysAndTotals()
     {
         settings.ExcelItem[0].value = "Sales";

@@ -77,6 +77,15 @@ public class SettingsManagerTests : IDisposable
         Assert.Equal("visit", rows[0].Remarks);
         Assert.Equal("", rows[1].EndTime);
 
+        // A Data node with attributes is another block: it comes first here and is left alone.
+        var doc = new System.Xml.XmlDocument();
+        doc.Load(settings.SettingFile);
+        var other = doc.CreateElement("Data");
+        other.SetAttribute("type", "other");
+        other.InnerXml = "<Year value=\"2025\"><Month value=\"4\"><Day value=\"2\" end=\"20:00\" /></Month></Year>";
+        doc.DocumentElement!.PrependChild(other);
+        doc.Save(settings.SettingFile);
+
         Assert.True(settings.DeleteXmlDataItem(day.Date));
         rows = Rows(2);
         settings.ModifyLoad(rows, new KinmuStruct[1]);
