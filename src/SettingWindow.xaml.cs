@@ -330,7 +330,7 @@ public partial class SettingWindow : Window
         // 休憩時間の保存
         // At most 10 break slots are written, and the count stored matches them.
         settings.NumOfKyukei = Math.Min(breakTimeItems.Count, SettingsManager.MaxKyukeiTime);
-        for (int i = 0; i < breakTimeItems.Count && i < 10; i++)
+        for (int i = 0; i < settings.NumOfKyukei; i++)
         {
             if (!string.IsNullOrEmpty(breakTimeItems[i].Start) && !string.IsNullOrEmpty(breakTimeItems[i].End)
                 && breakTimeItems[i].Start!.Contains(":") && breakTimeItems[i].End!.Contains(":"))
