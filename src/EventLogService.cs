@@ -121,11 +121,10 @@ namespace EventLogTimesheet
 
                 // A fixed culture with the Gregorian calendar, so the date strings do not follow
                 // the user's locale or calendar.
-                var daC = CultureInfo.CreateSpecificCulture("ja-JP");
-                daC.DateTimeFormat.Calendar = new GregorianCalendar();
+                var dateCulture = CultureInfo.CreateSpecificCulture("ja-JP");
+                dateCulture.DateTimeFormat.Calendar = new GregorianCalendar();
 
                 string? bef = null;
-                int kyokai = kyokaijikan;
 
                 for (int i = 0; i < evLogs.Count; i++)
                 {
@@ -134,18 +133,17 @@ namespace EventLogTimesheet
                     // Events dated 1900 or earlier are ignored.
                     if (eventDateTime.Year > 1900)
                     {
-                        // Events before hour kyokai belong to the previous day and are written
+                        // Events before hour kyokaijikan belong to the previous day and are written
                         // with hour + 24, e.g. 2:15:00 on the 5th becomes "…/04 26:15:00".
-                        if (kyokai > eventDateTime.Hour)
+                        if (kyokaijikan > eventDateTime.Hour)
                         {
-                            var ymd = string.Format(daC, "{0:yyyy/MM/dd H:mm:ss}", eventDateTime);
-                            dtStr = string.Format(daC, "{0:yyyy}/{1:MM}/{2:dd} ", eventDateTime.AddDays(-1), eventDateTime.AddDays(-1), eventDateTime.AddDays(-1)) +
+                            var ymd = string.Format(dateCulture, "{0:yyyy/MM/dd H:mm:ss}", eventDateTime);
+                            dtStr = string.Format(dateCulture, "{0:yyyy}/{0:MM}/{0:dd} ", eventDateTime.AddDays(-1)) +
                                         (eventDateTime.Hour + 24).ToString() + ymd.Substring(ymd.Length - 6, 6);
                         }
                         else
                         {
-                            dtStr = string.Format(daC, "{0:yyyy}/{1:MM}/{2:dd} {3:H:mm:ss}",
-                                eventDateTime, eventDateTime, eventDateTime, eventDateTime);
+                            dtStr = string.Format(dateCulture, "{0:yyyy}/{0:MM}/{0:dd} {0:H:mm:ss}", eventDateTime);
                         }
                         // Any dashes become slashes so the first ten characters always compare as
                         // "yyyy/MM/dd".
@@ -159,9 +157,9 @@ namespace EventLogTimesheet
                                 resultList.Add(new KinmuStruct { date = bef.Substring(0, 10), taikin = bef.Substring(11, bef.Length - 14) });
                             else
                             {
-                                var hoge = resultList[resultList.Count - 1];
-                                hoge.taikin = bef.Substring(11, bef.Length - 14);
-                                resultList[resultList.Count - 1] = hoge;
+                                var lastDay = resultList[resultList.Count - 1];
+                                lastDay.taikin = bef.Substring(11, bef.Length - 14);
+                                resultList[resultList.Count - 1] = lastDay;
                             }
                             resultList.Add(new KinmuStruct { date = dtStr.Substring(0, 10), syukkin = dtStr.Substring(11, dtStr.Length - 14) });
                         }
@@ -223,11 +221,10 @@ namespace EventLogTimesheet
             return await Task.Run(() =>
             {
                 var result = new List<DateTime>();
-                var kyokai = kyokaijikan;
-                // The logical day runs from kyokai o'clock on this date until kyokai o'clock
-                // the next day, in local time.
-                var utcStart = date.Date.AddHours(kyokai);
-                var utcEnd = date.Date.AddDays(1).AddHours(kyokai);
+                // The logical day runs from kyokaijikan o'clock on this date until kyokaijikan
+                // o'clock the next day, in local time.
+                var utcStart = date.Date.AddHours(kyokaijikan);
+                var utcEnd = date.Date.AddDays(1).AddHours(kyokaijikan);
                 var query = GetQueryWithTimeRange(eventIdFlg, eventIds, utcStart.ToUniversalTime(), utcEnd.ToUniversalTime());
 
                 using var reader = new EventLogReader(new EventLogQuery(EventSection, PathType.LogName, query));
