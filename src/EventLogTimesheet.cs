@@ -84,7 +84,7 @@ namespace EventLogTimesheet
             string languageCode = ReadLanguageFromSettingFile();
             // An empty code means no saved choice, and LocalizationHelper then picks its own
             // default.
-            LocalizationHelper.Initialize(string.IsNullOrEmpty(languageCode) ? "" : languageCode);
+            LocalizationHelper.Initialize(languageCode);
 
             // 多重起動の防止
             string mutexName = @"Local\勤務時間取得ツール";
@@ -200,28 +200,28 @@ namespace EventLogTimesheet
             {
                 string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 // 新形式: LormeRia\EventLogTimesheet\{EXE 名}.xml
-                string routName = Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? System.Reflection.Assembly.GetExecutingAssembly().Location);
-                string fnameo = Path.Combine(localAppData,
+                string exeName = Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? System.Reflection.Assembly.GetExecutingAssembly().Location);
+                string settingFile = Path.Combine(localAppData,
                     "LormeRia", "EventLogTimesheet",
-                    $"{routName}.xml");
+                    $"{exeName}.xml");
 
-                if (!File.Exists(fnameo)) return "";
+                if (!File.Exists(settingFile)) return "";
 
                 var xdoc = new XmlDocument();
-                xdoc.Load(fnameo);
+                xdoc.Load(settingFile);
 
                 // Languageノードからvalue属性を取得
-                XmlNodeList? lanNoL = xdoc.GetElementsByTagName("Language");
-                if (lanNoL != null && lanNoL.Count > 0)
+                XmlNodeList? languageNodes = xdoc.GetElementsByTagName("Language");
+                if (languageNodes != null && languageNodes.Count > 0)
                 {
                     // Only the first Language element is read. A missing value attribute, a
                     // missing file or a parse error all return "".
-                    XmlNode lanNo = lanNoL[0]!;
-                    for (int i = 0; i < lanNo.Attributes!.Count; i++)
+                    XmlNode languageNode = languageNodes[0]!;
+                    for (int i = 0; i < languageNode.Attributes!.Count; i++)
                     {
-                        if (lanNo.Attributes[i]!.Name == "value")
+                        if (languageNode.Attributes[i]!.Name == "value")
                         {
-                            return lanNo.Attributes[i]!.Value;
+                            return languageNode.Attributes[i]!.Value;
                         }
                     }
                 }
