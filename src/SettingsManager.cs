@@ -98,11 +98,11 @@ namespace EventLogTimesheet
                 XmlNodeList nodeList = root.GetElementsByTagName("Custom");
                 if (nodeList.Count > 0)
                 {
-                    XmlNode node1 = nodeList[0];
-                    for (int i = 0; i < node1.Attributes.Count; i++)
+                    XmlNode node = nodeList[0];
+                    for (int i = 0; i < node.Attributes.Count; i++)
                     {
-                        if (node1.Attributes[i].Name == "type")
-                            CustomType = node1.Attributes[i].Value;
+                        if (node.Attributes[i].Name == "type")
+                            CustomType = node.Attributes[i].Value;
                     }
                 }
             }
@@ -114,18 +114,18 @@ namespace EventLogTimesheet
                 XmlNodeList nodeList = root.GetElementsByTagName("Time");
                 for (int i = 0; i < nodeList.Count; i++)
                 {
-                    XmlNode node1 = nodeList[i];
-                    for (int j = 0; j < node1.Attributes.Count; j++)
+                    XmlNode node = nodeList[i];
+                    for (int j = 0; j < node.Attributes.Count; j++)
                     {
-                        if (node1.Attributes[j].Name == "start")
+                        if (node.Attributes[j].Name == "start")
                         {
-                            KyukeiTime[idx].startHour = WorkTimeCalculator.GetHour(node1.Attributes[j].Value);
-                            KyukeiTime[idx].startMinute = WorkTimeCalculator.GetMinute(node1.Attributes[j].Value);
+                            KyukeiTime[idx].startHour = WorkTimeCalculator.GetHour(node.Attributes[j].Value);
+                            KyukeiTime[idx].startMinute = WorkTimeCalculator.GetMinute(node.Attributes[j].Value);
                         }
-                        else if (node1.Attributes[j].Name == "end")
+                        else if (node.Attributes[j].Name == "end")
                         {
-                            KyukeiTime[idx].endHour = WorkTimeCalculator.GetHour(node1.Attributes[j].Value);
-                            KyukeiTime[idx].endMinute = WorkTimeCalculator.GetMinute(node1.Attributes[j].Value);
+                            KyukeiTime[idx].endHour = WorkTimeCalculator.GetHour(node.Attributes[j].Value);
+                            KyukeiTime[idx].endMinute = WorkTimeCalculator.GetMinute(node.Attributes[j].Value);
                         }
                     }
                     ++idx;
@@ -136,13 +136,13 @@ namespace EventLogTimesheet
 
             try
             {
-                XmlNode node0 = root.GetElementsByTagName("WorkingTime")[0];
-                for (int i = 0; i < node0.Attributes.Count; i++)
+                XmlNode node = root.GetElementsByTagName("WorkingTime")[0];
+                for (int i = 0; i < node.Attributes.Count; i++)
                 {
-                    if (node0.Attributes[i].Name == "value")
+                    if (node.Attributes[i].Name == "value")
                     {
-                        SyoteiTime.hour = WorkTimeCalculator.GetHour(node0.Attributes[i].Value);
-                        SyoteiTime.minute = WorkTimeCalculator.GetMinute(node0.Attributes[i].Value);
+                        SyoteiTime.hour = WorkTimeCalculator.GetHour(node.Attributes[i].Value);
+                        SyoteiTime.minute = WorkTimeCalculator.GetMinute(node.Attributes[i].Value);
                     }
                 }
             }
@@ -150,44 +150,44 @@ namespace EventLogTimesheet
 
             try
             {
-                XmlNode node0 = root.GetElementsByTagName("FilterIndex")[0];
-                for (int i = 0; i < node0.Attributes.Count; i++)
+                XmlNode node = root.GetElementsByTagName("FilterIndex")[0];
+                for (int i = 0; i < node.Attributes.Count; i++)
                 {
-                    if (node0.Attributes[i].Name == "value")
-                        FIdxBk = Convert.ToInt32(node0.Attributes[i].Value);
+                    if (node.Attributes[i].Name == "value")
+                        FIdxBk = Convert.ToInt32(node.Attributes[i].Value);
                 }
             }
             catch (Exception) { FIdxBk = 1; }
 
             try
             {
-                XmlNode node0 = root.GetElementsByTagName("IntervalTime")[0];
-                for (int i = 0; i < node0.Attributes.Count; i++)
+                XmlNode node = root.GetElementsByTagName("IntervalTime")[0];
+                for (int i = 0; i < node.Attributes.Count; i++)
                 {
-                    if (node0.Attributes[i].Name == "value")
-                        IntervalTime = Convert.ToInt32(node0.Attributes[i].Value);
+                    if (node.Attributes[i].Name == "value")
+                        IntervalTime = Convert.ToInt32(node.Attributes[i].Value);
                 }
             }
             catch (Exception) { }
 
             try
             {
-                XmlNode node0 = root.GetElementsByTagName("BorderTime")[0];
-                for (int i = 0; i < node0.Attributes.Count; i++)
+                XmlNode node = root.GetElementsByTagName("BorderTime")[0];
+                for (int i = 0; i < node.Attributes.Count; i++)
                 {
-                    if (node0.Attributes[i].Name == "hour")
-                        Kyokaijikan = Convert.ToInt32(node0.Attributes[i].Value);
+                    if (node.Attributes[i].Name == "hour")
+                        Kyokaijikan = Convert.ToInt32(node.Attributes[i].Value);
                 }
             }
             catch (Exception) { }
 
             try
             {
-                XmlNode node0 = root.GetElementsByTagName("StartDate")[0];
-                for (int i = 0; i < node0.Attributes.Count; i++)
+                XmlNode node = root.GetElementsByTagName("StartDate")[0];
+                for (int i = 0; i < node.Attributes.Count; i++)
                 {
-                    if (node0.Attributes[i].Name == "value")
-                        Kaisibi = Convert.ToInt32(node0.Attributes[i].Value);
+                    if (node.Attributes[i].Name == "value")
+                        Kaisibi = Convert.ToInt32(node.Attributes[i].Value);
                 }
             }
             catch (Exception) { Kaisibi = 1; }
@@ -195,25 +195,25 @@ namespace EventLogTimesheet
             try
             {
                 ExcelBaseFile = null;
-                XmlNode node1 = root.GetElementsByTagName("Excel")[0];
-                for (int i = 0; node1 != null && i < node1.Attributes.Count; i++)
+                XmlNode excelNode = root.GetElementsByTagName("Excel")[0];
+                for (int i = 0; excelNode != null && i < excelNode.Attributes.Count; i++)
                 {
-                    if (node1.Attributes[i].Name == "file")
-                        ExcelBaseFile = node1.Attributes[i].Value;
+                    if (excelNode.Attributes[i].Name == "file")
+                        ExcelBaseFile = excelNode.Attributes[i].Value;
                 }
                 XmlNodeList nodeList = root.GetElementsByTagName("Item");
                 NumOfExcelItems = 0;
                 for (int j = 0; j < nodeList.Count; j++)
                 {
                     if (j >= MaxExcelItem) break;
-                    XmlNode node2 = nodeList[j];
+                    XmlNode itemNode = nodeList[j];
                     string itemName = null, value = null;
-                    for (int i = 0; i < node2.Attributes.Count; i++)
+                    for (int i = 0; i < itemNode.Attributes.Count; i++)
                     {
-                        if (node2.Attributes[i].Name == "name")
-                            itemName = node2.Attributes[i].Value;
-                        else if (node2.Attributes[i].Name == "value")
-                            value = node2.Attributes[i].Value;
+                        if (itemNode.Attributes[i].Name == "name")
+                            itemName = itemNode.Attributes[i].Value;
+                        else if (itemNode.Attributes[i].Name == "value")
+                            value = itemNode.Attributes[i].Value;
                     }
                     if (itemName != null)
                     {
@@ -235,22 +235,22 @@ namespace EventLogTimesheet
 
             try
             {
-                XmlNode node1 = root.GetElementsByTagName("Csv")[0];
-                for (int i = 0; i < node1.Attributes.Count; i++)
+                XmlNode node = root.GetElementsByTagName("Csv")[0];
+                for (int i = 0; i < node.Attributes.Count; i++)
                 {
-                    if (node1.Attributes[i].Name == "column")
-                        CsvColumn = node1.Attributes[i].Value;
+                    if (node.Attributes[i].Name == "column")
+                        CsvColumn = node.Attributes[i].Value;
                 }
             }
             catch (Exception) { CsvColumn = "日付,出勤時間,退勤時間"; }
 
             try
             {
-                XmlNode node3 = root.GetElementsByTagName("DutyRoster")[0];
-                for (int i = 0; i < node3.Attributes.Count; i++)
+                XmlNode node = root.GetElementsByTagName("DutyRoster")[0];
+                for (int i = 0; i < node.Attributes.Count; i++)
                 {
-                    if (node3.Attributes[i].Name == "backColor")
-                        GridBkColorFlg = Convert.ToBoolean(node3.Attributes[i].Value);
+                    if (node.Attributes[i].Name == "backColor")
+                        GridBkColorFlg = Convert.ToBoolean(node.Attributes[i].Value);
                 }
             }
             catch (Exception) { }
@@ -258,13 +258,13 @@ namespace EventLogTimesheet
             // ウィンドウサイズ
             try
             {
-                XmlNode node3 = root.GetElementsByTagName("Window")[0];
-                for (int i = 0; i < node3.Attributes.Count; i++)
+                XmlNode node = root.GetElementsByTagName("Window")[0];
+                for (int i = 0; i < node.Attributes.Count; i++)
                 {
-                    if (node3.Attributes[i].Name == "width")
-                        WindowWidth = Convert.ToDouble(node3.Attributes[i].Value);
-                    else if (node3.Attributes[i].Name == "height")
-                        WindowHeight = Convert.ToDouble(node3.Attributes[i].Value);
+                    if (node.Attributes[i].Name == "width")
+                        WindowWidth = Convert.ToDouble(node.Attributes[i].Value);
+                    else if (node.Attributes[i].Name == "height")
+                        WindowHeight = Convert.ToDouble(node.Attributes[i].Value);
                 }
             }
             catch (Exception) { }
@@ -272,11 +272,11 @@ namespace EventLogTimesheet
             // フォントサイズ
             try
             {
-                XmlNode node3 = root.GetElementsByTagName("Font")[0];
-                for (int i = 0; i < node3.Attributes.Count; i++)
+                XmlNode node = root.GetElementsByTagName("Font")[0];
+                for (int i = 0; i < node.Attributes.Count; i++)
                 {
-                    if (node3.Attributes[i].Name == "size")
-                        DgvFontSize = Convert.ToInt32(node3.Attributes[i].Value);
+                    if (node.Attributes[i].Name == "size")
+                        DgvFontSize = Convert.ToInt32(node.Attributes[i].Value);
                 }
             }
             catch (Exception) { }
@@ -284,31 +284,31 @@ namespace EventLogTimesheet
             // 列幅
             try
             {
-                XmlNode node3 = root.GetElementsByTagName("Columns")[0];
-                ColumnWidths = node3.Attributes["width"].Value;
+                XmlNode node = root.GetElementsByTagName("Columns")[0];
+                ColumnWidths = node.Attributes["width"].Value;
             }
             catch (Exception) { }
 
             try
             {
-                XmlNode node3 = root.GetElementsByTagName("Filter")[0];
-                for (int i = 0; i < node3.Attributes.Count; i++)
+                XmlNode node = root.GetElementsByTagName("Filter")[0];
+                for (int i = 0; i < node.Attributes.Count; i++)
                 {
-                    if (node3.Attributes[i].Name == "enabled")
-                        EventIdFlg = Convert.ToBoolean(node3.Attributes[i].Value);
-                    else if (node3.Attributes[i].Name == "ids")
-                        EventIds = node3.Attributes[i].Value;
+                    if (node.Attributes[i].Name == "enabled")
+                        EventIdFlg = Convert.ToBoolean(node.Attributes[i].Value);
+                    else if (node.Attributes[i].Name == "ids")
+                        EventIds = node.Attributes[i].Value;
                 }
             }
             catch (Exception) { EventIdFlg = false; EventIds = DefaultEvIds; }
 
             try
             {
-                XmlNode node3 = root.GetElementsByTagName("SaveOldEvent")[0];
-                for (int i = 0; i < node3.Attributes.Count; i++)
+                XmlNode node = root.GetElementsByTagName("SaveOldEvent")[0];
+                for (int i = 0; i < node.Attributes.Count; i++)
                 {
-                    if (node3.Attributes[i].Name == "enabled")
-                        SaveOldEventlogFlg = Convert.ToBoolean(node3.Attributes[i].Value);
+                    if (node.Attributes[i].Name == "enabled")
+                        SaveOldEventlogFlg = Convert.ToBoolean(node.Attributes[i].Value);
                 }
             }
             catch (Exception) { }
@@ -403,25 +403,25 @@ namespace EventLogTimesheet
                 workValue.Value = $"{SyoteiTime.hour}:{SyoteiTime.minute:00}";
                 work.Attributes.Append(workValue);
 
-                XmlElement intv = doc.CreateElement("FilterIndex");
-                XmlAttribute intvValue = doc.CreateAttribute("value");
-                intvValue.Value = FIdxBk.ToString();
-                intv.Attributes.Append(intvValue);
+                XmlElement filterIndex = doc.CreateElement("FilterIndex");
+                XmlAttribute filterIndexValue = doc.CreateAttribute("value");
+                filterIndexValue.Value = FIdxBk.ToString();
+                filterIndex.Attributes.Append(filterIndexValue);
 
-                XmlElement time2 = doc.CreateElement("IntervalTime");
-                XmlAttribute timeValue = doc.CreateAttribute("value");
-                timeValue.Value = IntervalTime.ToString();
-                time2.Attributes.Append(timeValue);
+                XmlElement interval = doc.CreateElement("IntervalTime");
+                XmlAttribute intervalValue = doc.CreateAttribute("value");
+                intervalValue.Value = IntervalTime.ToString();
+                interval.Attributes.Append(intervalValue);
 
                 XmlElement kyokai = doc.CreateElement("BorderTime");
-                XmlAttribute kyokai1 = doc.CreateAttribute("hour");
-                kyokai1.Value = Kyokaijikan.ToString();
-                kyokai.Attributes.Append(kyokai1);
+                XmlAttribute kyokaiHour = doc.CreateAttribute("hour");
+                kyokaiHour.Value = Kyokaijikan.ToString();
+                kyokai.Attributes.Append(kyokaiHour);
 
                 XmlElement kaisiHi = doc.CreateElement("StartDate");
-                XmlAttribute kaisiHi1 = doc.CreateAttribute("value");
-                kaisiHi1.Value = Kaisibi.ToString();
-                kaisiHi.Attributes.Append(kaisiHi1);
+                XmlAttribute kaisiHiValue = doc.CreateAttribute("value");
+                kaisiHiValue.Value = Kaisibi.ToString();
+                kaisiHi.Attributes.Append(kaisiHiValue);
 
                 XmlElement excel = doc.CreateElement("Excel");
                 if (File.Exists(ExcelBaseFile))
@@ -500,8 +500,8 @@ namespace EventLogTimesheet
 
                 setting.AppendChild(kyukei);
                 setting.AppendChild(work);
-                setting.AppendChild(intv);
-                setting.AppendChild(time2);
+                setting.AppendChild(filterIndex);
+                setting.AppendChild(interval);
                 setting.AppendChild(kyokai);
                 setting.AppendChild(kaisiHi);
                 setting.AppendChild(excel);
@@ -563,24 +563,24 @@ namespace EventLogTimesheet
             setting.AppendChild(work);
 
             // IntervalTime
-            XmlElement time2 = doc.CreateElement("IntervalTime");
-            XmlAttribute timeValue = doc.CreateAttribute("value");
-            timeValue.Value = IntervalTime.ToString();
-            time2.Attributes.Append(timeValue);
-            setting.AppendChild(time2);
+            XmlElement interval = doc.CreateElement("IntervalTime");
+            XmlAttribute intervalValue = doc.CreateAttribute("value");
+            intervalValue.Value = IntervalTime.ToString();
+            interval.Attributes.Append(intervalValue);
+            setting.AppendChild(interval);
 
             // BorderTime
             XmlElement kyokai = doc.CreateElement("BorderTime");
-            XmlAttribute kyokai1 = doc.CreateAttribute("hour");
-            kyokai1.Value = Kyokaijikan.ToString();
-            kyokai.Attributes.Append(kyokai1);
+            XmlAttribute kyokaiHour = doc.CreateAttribute("hour");
+            kyokaiHour.Value = Kyokaijikan.ToString();
+            kyokai.Attributes.Append(kyokaiHour);
             setting.AppendChild(kyokai);
 
             // StartDate
             XmlElement kaisiHi = doc.CreateElement("StartDate");
-            XmlAttribute kaisiHi1 = doc.CreateAttribute("value");
-            kaisiHi1.Value = Kaisibi.ToString();
-            kaisiHi.Attributes.Append(kaisiHi1);
+            XmlAttribute kaisiHiValue = doc.CreateAttribute("value");
+            kaisiHiValue.Value = Kaisibi.ToString();
+            kaisiHi.Attributes.Append(kaisiHiValue);
             setting.AppendChild(kaisiHi);
 
             // Excel items (names only, no values)
@@ -704,8 +704,8 @@ namespace EventLogTimesheet
                 try
                 {
                     string strValue = root.GetElementsByTagName("BorderTime")[0].Attributes["hour"]?.Value;
-                    if (int.TryParse(strValue, out int kyd))
-                        Kyokaijikan = kyd;
+                    if (int.TryParse(strValue, out int borderHour))
+                        Kyokaijikan = borderHour;
                 }
                 catch (Exception) { }
 
@@ -713,8 +713,8 @@ namespace EventLogTimesheet
                 try
                 {
                     string strValue = root.GetElementsByTagName("StartDate")[0].Attributes["value"]?.Value;
-                    if (int.TryParse(strValue, out int kdb) && kdb >= 1 && kdb <= 28)
-                        Kaisibi = kdb;
+                    if (int.TryParse(strValue, out int startDay) && startDay >= 1 && startDay <= 28)
+                        Kaisibi = startDay;
                 }
                 catch (Exception) { }
 
@@ -797,12 +797,13 @@ namespace EventLogTimesheet
 
         public void ModifySave(WorkDayItem item, int columnIndex, string value)
         {
-            if (columnIndex == 3 || columnIndex == 4 || columnIndex == 5 || columnIndex == 6)
+            if (columnIndex == (int)WorkDayItem.Columns.StartTime || columnIndex == (int)WorkDayItem.Columns.EndTime ||
+                columnIndex == (int)WorkDayItem.Columns.ActualHours || columnIndex == (int)WorkDayItem.Columns.Overtime)
             {
                 if (!System.Text.RegularExpressions.Regex.IsMatch(
                         value, "^(-?[0-1][0-9]|-?[2][0-3]|-?[0-9]):[0-5][0-9]$") && value != "")
                     return;
-                if (columnIndex == 5 || columnIndex == 6)
+                if (columnIndex == (int)WorkDayItem.Columns.ActualHours || columnIndex == (int)WorkDayItem.Columns.Overtime)
                     if (value == "") return;
             }
 
@@ -907,38 +908,38 @@ namespace EventLogTimesheet
 
             switch (columnIndex)
             {
-                case 0:
+                case (int)WorkDayItem.Columns.Holiday:
                     XmlAttribute holidayValue = doc.CreateAttribute("holiday");
                     holidayValue.Value = value;
                     dayNode.Attributes.Append(holidayValue);
                     break;
-                case 3:
+                case (int)WorkDayItem.Columns.StartTime:
                     XmlAttribute startValue = doc.CreateAttribute("start");
                     startValue.Value = value;
                     dayNode.Attributes.Append(startValue);
                     break;
-                case 4:
+                case (int)WorkDayItem.Columns.EndTime:
                     XmlAttribute endValue = doc.CreateAttribute("end");
                     endValue.Value = value;
                     dayNode.Attributes.Append(endValue);
                     break;
-                case 5:
-                    XmlAttribute juituValue = doc.CreateAttribute("jitudo");
-                    juituValue.Value = value;
-                    dayNode.Attributes.Append(juituValue);
+                case (int)WorkDayItem.Columns.ActualHours:
+                    XmlAttribute jitudoValue = doc.CreateAttribute("jitudo");
+                    jitudoValue.Value = value;
+                    dayNode.Attributes.Append(jitudoValue);
                     break;
-                case 6:
+                case (int)WorkDayItem.Columns.Overtime:
                     XmlAttribute zangyoValue = doc.CreateAttribute("zangyo");
                     zangyoValue.Value = value;
                     dayNode.Attributes.Append(zangyoValue);
                     break;
-                case 7:
+                case (int)WorkDayItem.Columns.Remarks:
                     if (dayNode.ChildNodes.Count > 0)
                     {
                         dayNode.RemoveChild(dayNode.FirstChild);
                     }
-                    XmlText oldText = doc.CreateTextNode(value);
-                    dayNode.AppendChild(oldText);
+                    XmlText remarksText = doc.CreateTextNode(value);
+                    dayNode.AppendChild(remarksText);
                     break;
             }
             if (dayNode.Attributes.Count > 1 || dayNode.ChildNodes.Count > 0)
