@@ -517,7 +517,7 @@ namespace EventLogTimesheet
                     Date = day,
                     DateStr = $"{day.Month:00}/{day.Day:00}",
                     DayOfWeek = dayOfWeekArr[(int)day.DayOfWeek],
-                    Holiday = ((int)day.DayOfWeek == 0 || day.DayOfWeek == DayOfWeek.Saturday),
+                    Holiday = (day.DayOfWeek == DayOfWeek.Sunday || day.DayOfWeek == DayOfWeek.Saturday),
                     StartTime = "",
                     EndTime = "",
                     ActualHours = "",
@@ -569,7 +569,7 @@ namespace EventLogTimesheet
         }
 
         // ============================================================
-        // 機能１：実働時間 取得
+        // 実働時間 取得
         // ============================================================
 
         /// <summary>実働時間取得</summary>
@@ -837,7 +837,7 @@ namespace EventLogTimesheet
         }
 
         // ============================================================
-        // 機能２：選択領域の集計
+        // 選択領域の集計
         // ============================================================
 
         /// <summary>選択領域を集計</summary>
@@ -1015,7 +1015,7 @@ namespace EventLogTimesheet
             }
         }
 
-        // -------- 機能４：イベントログカウント --------
+        // -------- イベントログカウント --------
 
         /// イベントログカウント表示中ならば再読み込み
         private async Task ReloadLogCountIfVisibleAsync()
@@ -1246,8 +1246,7 @@ namespace EventLogTimesheet
                     TextDecorations = null
                 };
                 dateHyperlink.Inlines.Add(wiRow.DateStr);
-                int capturedRowDate = r;
-                dateHyperlink.Click += (s, ev) => OpenEventDetailWindow(capturedRowDate);
+                dateHyperlink.Click += (s, ev) => OpenEventDetailWindow(capturedRow);
                 fc0.Inlines.Add(dateHyperlink);
 
                 // Placed above the hover overlay, which would otherwise take the clicks meant for
@@ -1256,12 +1255,12 @@ namespace EventLogTimesheet
                 Grid.SetRow(fc0, r); Grid.SetColumn(fc0, 0);
                 fc0.MouseEnter += (s, ev) =>
                 {
-                    LogRowMouseEnter(capturedRowDate);
+                    LogRowMouseEnter(capturedRow);
                     dateHyperlink.TextDecorations = System.Windows.TextDecorations.Underline;
                 };
                 fc0.MouseLeave += (s, ev) =>
                 {
-                    LogRowMouseLeave(capturedRowDate);
+                    LogRowMouseLeave(capturedRow);
                     dateHyperlink.TextDecorations = null;
                 };
                 logFixedGrid.Children.Add(fc0);
@@ -1318,33 +1317,33 @@ namespace EventLogTimesheet
                     // columns 9–18, which is 10 cells.
                     if (endH >= startH)
                     {
-                        int wcRow = endH - startH + 1;
+                        int span = endH - startH + 1;
                         var outline = new Border { BorderBrush = outlineBrush, BorderThickness = new Thickness(1), IsHitTestVisible = false };
                         Panel.SetZIndex(outline, 10);
                         Grid.SetRow(outline, r);
                         Grid.SetColumn(outline, startH);
-                        Grid.SetColumnSpan(outline, wcRow);
+                        Grid.SetColumnSpan(outline, span);
                         logCountGrid.Children.Add(outline);
                     }
                     else
                     {
                         // 日跨ぎ：当日分（出勤時刻～23時）と翌日行の分（0時～退勤時刻）
-                        int wcRow1 = 24 - startH;
+                        int span1 = 24 - startH;
                         var outline1 = new Border { BorderBrush = outlineBrush, BorderThickness = new Thickness(1, 1, 0, 1), IsHitTestVisible = false };
                         Panel.SetZIndex(outline1, 10);
                         Grid.SetRow(outline1, r);
                         Grid.SetColumn(outline1, startH);
-                        Grid.SetColumnSpan(outline1, wcRow1);
+                        Grid.SetColumnSpan(outline1, span1);
                         logCountGrid.Children.Add(outline1);
 
                         if (r + 1 < workDayItems.Count)
                         {
-                            int wcRow2 = endH + 1;
+                            int span2 = endH + 1;
                             var outline2 = new Border { BorderBrush = outlineBrush, BorderThickness = new Thickness(0, 1, 1, 1), IsHitTestVisible = false };
                             Panel.SetZIndex(outline2, 10);
                             Grid.SetRow(outline2, r + 1);
                             Grid.SetColumn(outline2, 0);
-                            Grid.SetColumnSpan(outline2, wcRow2);
+                            Grid.SetColumnSpan(outline2, span2);
                             logCountGrid.Children.Add(outline2);
                         }
                     }
@@ -1357,12 +1356,12 @@ namespace EventLogTimesheet
                     if (rowDate == todayDate)
                     {
                         int curH = DateTime.Now.Hour;
-                        int wcRow = Math.Max(1, curH - startH + 1);
+                        int span = Math.Max(1, curH - startH + 1);
                         var outline = new Border { BorderBrush = outlineBrush, BorderThickness = new Thickness(1, 1, 0, 1), IsHitTestVisible = false };
                         Panel.SetZIndex(outline, 10);
                         Grid.SetRow(outline, r);
                         Grid.SetColumn(outline, startH);
-                        Grid.SetColumnSpan(outline, wcRow);
+                        Grid.SetColumnSpan(outline, span);
                         logCountGrid.Children.Add(outline);
                     }
                 }
@@ -1416,11 +1415,10 @@ namespace EventLogTimesheet
                 Panel.SetZIndex(fixedOverlay, 5);
                 Grid.SetRow(fixedOverlay, r);
                 Grid.SetColumnSpan(fixedOverlay, numCols);
-                int capturedRowScroll = r;
-                fixedOverlay.MouseEnter += (s, ev) => LogRowMouseEnter(capturedRowScroll);
+                fixedOverlay.MouseEnter += (s, ev) => LogRowMouseEnter(capturedRow);
                 fixedOverlay.MouseLeave += (s, ev) =>
                 {
-                    LogRowMouseLeave(capturedRowScroll);
+                    LogRowMouseLeave(capturedRow);
                     if (_logColHighlight != null)
                         _logColHighlight.Visibility = Visibility.Collapsed;
                 };
@@ -1443,7 +1441,7 @@ namespace EventLogTimesheet
                         }
                     }
                 };
-                fixedOverlay.MouseLeftButtonDown += (s, ev) => { if (ev.ClickCount == 2) OpenEventDetailWindow(capturedRowScroll); };
+                fixedOverlay.MouseLeftButtonDown += (s, ev) => { if (ev.ClickCount == 2) OpenEventDetailWindow(capturedRow); };
                 logCountGrid.Children.Add(fixedOverlay);
             }
 
@@ -1529,11 +1527,11 @@ namespace EventLogTimesheet
 
                 // ダイアログが最前面で開いている間は、マウスカーソル位置の行ホバーを抑止する
                 _isDetailWindowOpen = true;
-                var hn = new SolidColorBrush(Color.FromArgb(48, 0, 0, 0));
+                var hoverBrush = new SolidColorBrush(Color.FromArgb(48, 0, 0, 0));
                 if (_logRowHovers != null && rowIndex < _logRowHovers.Count)
                 {
-                    _logRowHovers[rowIndex].fixedHover.Background = hn;
-                    _logRowHovers[rowIndex].countHover.Background = hn;
+                    _logRowHovers[rowIndex].fixedHover.Background = hoverBrush;
+                    _logRowHovers[rowIndex].countHover.Background = hoverBrush;
                 }
 
                 var win = new EventDetailWindow(
@@ -1655,8 +1653,8 @@ namespace EventLogTimesheet
             if (!string.IsNullOrEmpty(kind))
                 parts.Add(kind);
 
-            string affiliation = SanitizeFileNamePart(settings!.GetExcelItemValue("所属"));
-            string personName = SanitizeFileNamePart(settings.GetExcelItemValue("氏名"));
+            string affiliation = SanitizeFileNamePart(settings!.GetExcelItemValue(SettingsManager.ExcelItemDepartment));
+            string personName = SanitizeFileNamePart(settings.GetExcelItemValue(SettingsManager.ExcelItemPersonName));
             if (affiliation.Length > 0 || personName.Length > 0)
             {
                 if (affiliation.Length > 0) parts.Add(affiliation);
@@ -1685,7 +1683,7 @@ namespace EventLogTimesheet
             return sb.ToString().TrimEnd('.', ' ');
         }
 
-        /// <summary>出力（出退勤表）』</summary>
+        /// <summary>出力（出退勤表）</summary>
         private async void MenuExportKinmu_Click(object sender, RoutedEventArgs e)
         {
             // Only warns about an expired license or shows the registration dialog. The period
@@ -1840,7 +1838,7 @@ namespace EventLogTimesheet
             }
         }
 
-        /// <summary>出力（イベントカウント）』</summary>
+        /// <summary>出力（イベントカウント）</summary>
         private async void MenuExportLogCount_Click(object sender, RoutedEventArgs e)
         {
             LicenseCheckAndShowDialog();
@@ -1945,8 +1943,8 @@ namespace EventLogTimesheet
             double totalH = hdrH + rows + 1;
 
             // イベントログカウントが非表示なら一時的に表示してサイズを計測
-            bool wasPanelVisible = logCountPanel.Visibility == Visibility.Collapsed;
-            if (wasPanelVisible)
+            bool wasPanelHidden = logCountPanel.Visibility == Visibility.Collapsed;
+            if (wasPanelHidden)
             {
                 logCountPanel.Visibility = Visibility.Visible;
                 logCountPanel.UpdateLayout();
@@ -2001,7 +1999,7 @@ namespace EventLogTimesheet
                 rtbPng.Render(drawVisual);
 
                 var encoder = new PngBitmapEncoder();
-                encoder.Frames.Add(BitmapFrame.Create((BitmapSource)rtbPng));
+                encoder.Frames.Add(BitmapFrame.Create(rtbPng));
 
                 using var fs = new FileStream(fileName, FileMode.Create);
                 encoder.Save(fs);
@@ -2011,7 +2009,7 @@ namespace EventLogTimesheet
                 // The margin and visibility are put back even when writing fails, and layout is
                 // redone so the panel looks as before.
                 logHeaderGrid.Margin = origHeaderMargin;
-                if (wasPanelVisible)
+                if (wasPanelHidden)
                     logCountPanel.Visibility = Visibility.Collapsed;
                 logCountPanel.InvalidateMeasure();
                 logCountPanel.InvalidateArrange();
@@ -2029,19 +2027,19 @@ namespace EventLogTimesheet
             return rtb;
         }
 
-        /// <summary>設定(S)』</summary>
+        /// <summary>設定(S)</summary>
         private async void MenuSettingOpen_Click(object sender, RoutedEventArgs e)
         {
             await OpenSettingWindowAsync(false);
         }
 
-        /// <summary>言語(L)』</summary>
+        /// <summary>言語(L)</summary>
         private async void MenuLanguageOpen_Click(object sender, RoutedEventArgs e)
         {
             await OpenSettingWindowAsync(true);
         }
 
-        /// <summary>設定(S)』</summary>
+        /// <summary>設定(S)</summary>
         private async Task OpenSettingWindowAsync(bool selectLanguageTab)
         {
             // Values are taken before the dialog. A change to any of them needs the event log read
@@ -2085,7 +2083,7 @@ namespace EventLogTimesheet
             }
         }
 
-        /// <summary>初期化する』</summary>
+        /// <summary>初期化する</summary>
         private void MenuSettingReset_Click(object sender, RoutedEventArgs e)
         {
             if (MessageBox.Show(Properties.Resources.MsgResetSettings, Properties.Resources.AppName,
@@ -2102,7 +2100,7 @@ namespace EventLogTimesheet
             }
         }
 
-        /// <summary>勤怠データ初期化』</summary>
+        /// <summary>勤怠データ初期化</summary>
         private void MenuClearAllTimes_Click(object sender, RoutedEventArgs e)
         {
             if (MessageBox.Show(Properties.Resources.MsgClearAllTimes, Properties.Resources.AppName,
@@ -2116,7 +2114,7 @@ namespace EventLogTimesheet
             }
         }
 
-        /// <summary>共有設定をエクスポート…』</summary>
+        /// <summary>共有設定をエクスポート…</summary>
         private void MenuSettingExport_Click(object sender, RoutedEventArgs e)
         {
             var dlg = new Microsoft.Win32.SaveFileDialog
@@ -2139,7 +2137,7 @@ namespace EventLogTimesheet
             }
         }
 
-        /// <summary>共有設定をインポート…』</summary>
+        /// <summary>共有設定をインポート…</summary>
         private async void MenuSettingImport_Click(object sender, RoutedEventArgs e)
         {
             var dlg = new Microsoft.Win32.OpenFileDialog
@@ -2166,7 +2164,7 @@ namespace EventLogTimesheet
             MessageBox.Show(Properties.Resources.MsgSettingsImportSuccess, Properties.Resources.AppName, MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
-        /// <summary>個人設定をエクスポート…』</summary>
+        /// <summary>個人設定をエクスポート…</summary>
         private void MenuPersonalSettingExport_Click(object sender, RoutedEventArgs e)
         {
             // Saved first so the exported files contain the latest values, including a selection
@@ -2188,7 +2186,7 @@ namespace EventLogTimesheet
             }
         }
 
-        /// <summary>個人設定をインポート…』</summary>
+        /// <summary>個人設定をインポート…</summary>
         private void MenuPersonalSettingImport_Click(object sender, RoutedEventArgs e)
         {
             var dlg = new Microsoft.Win32.OpenFileDialog
@@ -2226,7 +2224,7 @@ namespace EventLogTimesheet
             Application.Current.Shutdown();
         }
 
-        /// <summary>イベントビューアー』</summary>
+        /// <summary>イベントビューアー</summary>
         private void MenuEventViewer_Click(object sender, RoutedEventArgs e)
         {
             try
@@ -2243,7 +2241,7 @@ namespace EventLogTimesheet
             catch { }
         }
 
-        /// <summary>ヘルプ(H)』</summary>
+        /// <summary>ヘルプ(H)</summary>
         private void MenuHelp_Click(object sender, RoutedEventArgs e)
         {
             try
@@ -2286,7 +2284,7 @@ namespace EventLogTimesheet
             }
         }
 
-        /// <summary>バージョン情報』</summary>
+        /// <summary>バージョン情報</summary>
         private void MenuVersion_Click(object sender, RoutedEventArgs e)
         {
             var version = new VersionWindow { Owner = this };
@@ -2318,13 +2316,13 @@ namespace EventLogTimesheet
 
         // DataGridコピー等で使用
 
-        /// <summary>コピー』</summary>
+        /// <summary>コピー</summary>
         private void MenuCopy_Click(object sender, RoutedEventArgs e)
         {
             ApplicationCommands.Copy.Execute(null, dataGrid);
         }
 
-        /// <summary>貼り付け』</summary>
+        /// <summary>貼り付け</summary>
         private void MenuPaste_Click(object sender, RoutedEventArgs e)
         {
             string clipText;
@@ -2356,7 +2354,7 @@ namespace EventLogTimesheet
             }
         }
 
-        /// <summary>編集データの消去』</summary>
+        /// <summary>編集データの消去</summary>
         private void MenuClearEditData_Click(object sender, RoutedEventArgs e)
         {
             bool isModified = false;
@@ -2380,7 +2378,7 @@ namespace EventLogTimesheet
             GetWorkingTime();
         }
 
-        /// <summary>更新』</summary>
+        /// <summary>更新</summary>
         private async void MenuRefresh_Click(object sender, RoutedEventArgs e)
         {
             await LoadEventLogAsync();
