@@ -182,18 +182,10 @@ namespace EventLogTimesheet
                                 }
                                 break;
                             case "日":
-                                bool next = false;
                                 for (int j = 0; j < items.Count; j++)
                                 {
-                                    IXLRange r = GetOffsetRange(range, j, 0);
-                                    string ds = items[j].DateStr ?? "";
-                                    // The flag is set from the first row whose date ends in "01" and
-                                    // stays set, but it is not read again here; every row still gets
-                                    // the same DateStr value.
-                                    if (next || (ds.Length >= 2 && ds.Substring(ds.Length - 2, 2) == "01")) next = true;
-                                    r.Value = items[j].DateStr;
+                                    GetOffsetRange(range, j, 0).Value = items[j].DateStr;
                                 }
-
                                 break;
                             case "曜日":
                                 for (int j = 0; j < items.Count; j++)
@@ -389,7 +381,7 @@ namespace EventLogTimesheet
 
                 for (int i = 0; i < items.Count; i++)
                 {
-                    var cols2 = new List<string>();
+                    var fields = new List<string>();
 
                     // Columns are emitted in the order of CsvColumn, as the header is. A key that is
                     // not known here gets an empty column under its heading.
@@ -398,7 +390,7 @@ namespace EventLogTimesheet
                         string key = col.Trim();
                         if (key == "休日フラグ")
                         {
-                            cols2.Add(EscapeCsvField(items[i].Holiday.ToString()));
+                            fields.Add(EscapeCsvField(items[i].Holiday.ToString()));
                         }
                         else if (key == "日付")
                         {
@@ -408,36 +400,36 @@ namespace EventLogTimesheet
                                 next = true;
                             }
                             // DateStr has no year; the year prefix is the caller-supplied window bound.
-                            string year2 = next ? yearE.ToString("0000/") : yearS.ToString("0000/");
-                            cols2.Add(EscapeCsvField(year2 + ds));
+                            string year = next ? yearE.ToString("0000/") : yearS.ToString("0000/");
+                            fields.Add(EscapeCsvField(year + ds));
                         }
                         else if (key == "出勤時間")
                         {
-                            cols2.Add(EscapeCsvField(items[i].StartTime ?? ""));
+                            fields.Add(EscapeCsvField(items[i].StartTime ?? ""));
                         }
                         else if (key == "退勤時間")
                         {
-                            cols2.Add(EscapeCsvField(items[i].EndTime ?? ""));
+                            fields.Add(EscapeCsvField(items[i].EndTime ?? ""));
                         }
                         else if (key == "実働時間")
                         {
-                            cols2.Add(EscapeCsvField(items[i].ActualHours ?? ""));
+                            fields.Add(EscapeCsvField(items[i].ActualHours ?? ""));
                         }
                         else if (key == "残業時間")
                         {
-                            cols2.Add(EscapeCsvField(items[i].Overtime ?? ""));
+                            fields.Add(EscapeCsvField(items[i].Overtime ?? ""));
                         }
                         else if (key == "備考")
                         {
-                            cols2.Add(EscapeCsvField(items[i].Remarks ?? ""));
+                            fields.Add(EscapeCsvField(items[i].Remarks ?? ""));
                         }
                         else
                         {
-                            cols2.Add("");
+                            fields.Add("");
                         }
                     }
 
-                    sb.Append(string.Join(",", cols2));
+                    sb.Append(string.Join(",", fields));
                     sb.Append("\r\n");
                 }
                 if (!settings.CheckLicense(isStoreApp))
@@ -568,8 +560,8 @@ namespace EventLogTimesheet
             ws.Row(1).Height = 22;
 
             // 所属・氏名 info — U+3000 separator for ja/zh; other locales use plain spaces.
-            string dept = settings?.GetExcelItemValue("所属") ?? "";
-            string name = settings?.GetExcelItemValue("氏名") ?? "";
+            string dept = settings?.GetExcelItemValue(SettingsManager.ExcelItemDepartment) ?? "";
+            string name = settings?.GetExcelItemValue(SettingsManager.ExcelItemPersonName) ?? "";
             string deptPiece = !string.IsNullOrWhiteSpace(dept)
                 ? string.Format(Resources.LogCountLabelPair, Resources.ExcelLabelDepartment, dept)
                 : "";
@@ -679,14 +671,14 @@ namespace EventLogTimesheet
                     ws.Range(row, 1, row, 28).Style.Fill.BackgroundColor = rowFillColor;
                 }
 
-                int[]? counts2 = null;
-                // A missing day leaves counts2 null, and every hour is then treated as zero and
+                int[]? rowCounts = null;
+                // A missing day leaves rowCounts null, and every hour is then treated as zero and
                 // left blank.
-                hourlyCounts?.TryGetValue(item.Date, out counts2);
+                hourlyCounts?.TryGetValue(item.Date, out rowCounts);
 
                 for (int h = 0; h < 24; h++)
                 {
-                    int count = counts2 != null ? counts2[h] : 0;
+                    int count = rowCounts != null ? rowCounts[h] : 0;
                     var cell = ws.Cell(row, 5 + h);
                     if (count > 0)
                     {
@@ -776,11 +768,11 @@ namespace EventLogTimesheet
                 // The filter note and the computer-name footer share row lastRow + 1, in columns 1
                 // and 28.
                 int noteRow = lastRow + 1;
-                var replayNote = ws.Cell(noteRow, 1);
-                replayNote.Value = string.Format(Resources.LogCountFilterIds, settings.EventIds);
-                replayNote.Style.Font.FontSize = 8;
-                replayNote.Style.Font.FontColor = XLColor.FromArgb(0x80, 0x80, 0x80);
-                replayNote.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
+                var filterNote = ws.Cell(noteRow, 1);
+                filterNote.Value = string.Format(Resources.LogCountFilterIds, settings.EventIds);
+                filterNote.Style.Font.FontSize = 8;
+                filterNote.Style.Font.FontColor = XLColor.FromArgb(0x80, 0x80, 0x80);
+                filterNote.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
             }
 
             // Computer name footer — localized via the Format pattern.
