@@ -257,8 +257,8 @@ public partial class SettingWindow : Window
     /// <summary>Excel 手動項目の内部名を UI 表示名に変換</summary>
     private static string ToDisplayExcelItemName(string itemName) => itemName switch
     {
-        "所属" => Properties.Resources.ExcelLabelDepartment,
-        "氏名" => Properties.Resources.ExcelLabelName,
+        SettingsManager.ExcelItemDepartment => Properties.Resources.ExcelLabelDepartment,
+        SettingsManager.ExcelItemPersonName => Properties.Resources.ExcelLabelName,
         _ => itemName
     };
 
@@ -269,8 +269,8 @@ public partial class SettingWindow : Window
         var trimmed = displayName?.Trim() ?? "";
         // The comparison uses trimmed text, so a label with stray spaces still maps back to its
         // key.
-        if (trimmed == Properties.Resources.ExcelLabelDepartment) return "所属";
-        if (trimmed == Properties.Resources.ExcelLabelName) return "氏名";
+        if (trimmed == Properties.Resources.ExcelLabelDepartment) return SettingsManager.ExcelItemDepartment;
+        if (trimmed == Properties.Resources.ExcelLabelName) return SettingsManager.ExcelItemPersonName;
         return displayName;
     }
 
@@ -422,7 +422,7 @@ public partial class SettingWindow : Window
 
         // Excel 手動項目
         settings.NumOfExcelItems = 0;
-        for (int i = 0; i < excelItems.Count && i < 20; i++)
+        for (int i = 0; i < excelItems.Count && i < SettingsManager.MaxExcelItem; i++)
         {
             if (!string.IsNullOrEmpty(excelItems[i].Name))
             {
