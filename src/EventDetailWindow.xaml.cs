@@ -82,26 +82,26 @@ namespace EventLogTimesheet
             // than clock-in, e.g. 22:00 in and 2:30 out.
             bool crossesMidnight = clockInMin >= 0 && clockOutMin >= 0 && clockOutMin < clockInMin;
 
-            int displayStartMin, displayEndMin;
+            int rangeEndMin, displayEndMin;
             if (crossesMidnight)
             {
                 // For clock-out 2:30: 150 / 60 + 2 = 4, so the slot range reaches (24 + 4) * 60 =
                 // 1680 minutes.
                 int endHourCeiling = (clockOutMin / 60 + 2);
-                displayStartMin = (24 + endHourCeiling) * 60;
+                rangeEndMin = (24 + endHourCeiling) * 60;
                 // Clock-out is moved past 24:00 (2:30 becomes 1590) so it compares in order with
                 // the clock-in minute.
                 displayEndMin = 24 * 60 + clockOutMin;
             }
             else
             {
-                displayStartMin = 24 * 60;
+                rangeEndMin = 24 * 60;
                 displayEndMin = clockOutMin;
             }
 
             // With 1680 minutes and 10-minute slots this gives 168 slots. The value truncates, so
             // 24 * 60 with 60 minutes gives exactly 24.
-            int totalSlots = displayStartMin / intervalMinutes;
+            int totalSlots = rangeEndMin / intervalMinutes;
             var slots = new int[totalSlots];
 
             foreach (var ts in eventTimestamps)
@@ -149,9 +149,9 @@ namespace EventLogTimesheet
                 int slotStartMin = i * intervalMinutes;
                 // The modulo brings labels past midnight back into 0–23, so minute 1500 shows as
                 // "1:00".
-                int label_h = (slotStartMin / 60) % 24;
-                int label_m = slotStartMin % 60;
-                string label = $"{label_h}:{label_m:00}";
+                int labelHour = (slotStartMin / 60) % 24;
+                int labelMinute = slotStartMin % 60;
+                string label = $"{labelHour}:{labelMinute:00}";
 
                 bool isWorkTime = false;
                 if (clockInMin >= 0 && displayEndMin >= 0 && clockInMin < displayEndMin)
@@ -233,7 +233,6 @@ namespace EventLogTimesheet
                     VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(0, 1, 4, 1)
                 };
-                bar.Tag = ratio;
                 // The bar width depends on the star column's actual width, which is only known
                 // after layout. It is recomputed on each resize, with a minimum of 3 pixels so
                 // small counts stay visible.
@@ -241,7 +240,7 @@ namespace EventLogTimesheet
                 {
                     double colW = grid.ColumnDefinitions[1].ActualWidth - 4;
                     if (colW > 0)
-                        bar.Width = Math.Max(3, (double)bar.Tag * colW);
+                        bar.Width = Math.Max(3, ratio * colW);
                 };
                 Grid.SetColumn(bar, 1);
                 grid.Children.Add(bar);
