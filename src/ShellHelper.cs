@@ -6,8 +6,7 @@ namespace EventLogTimesheet;
 
 /// <summary>
 /// Helpers that wrap Shell32 UI functions to open documents via the normal
-/// file-association mechanism (as opposed to EditorDetector, which tries to
-/// find a specific known editor).
+/// file-association mechanism.
 ///
 /// Some file types have no registered handler, so ShellExecute with the default
 /// verb cannot open them; in that case the "Open with" dialog is shown instead.
@@ -78,7 +77,7 @@ public static class ShellHelper
             // rethrown as an exception.
             var hr = SHOpenWithDialog(hwnd, ref oai);
             // HRESULT_FROM_WIN32(ERROR_CANCELLED) = 0x800704C7 — user dismissed the dialog
-            if (hr < 0 && hr != unchecked((int)0x800704C7))
+            if (hr < 0 && hr != (unchecked((int)0x80070000) | ERROR_CANCELLED))
                 Marshal.ThrowExceptionForHR(hr);
         }
     }
