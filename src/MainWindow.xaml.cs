@@ -180,17 +180,15 @@ namespace EventLogTimesheet
             tabLogCount.ToolTip = Properties.Resources.TabLogCountTooltip;
             totalLabel.Text = Properties.Resources.LabelTotal;
 
-            // Column indexes follow the XAML order: 0 holiday, 1 date, 2 weekday, 3 start, 4 end,
-            // 5 worked, 6 overtime, 7 remarks.
             var cols = dataGrid.Columns;
-            cols[0].Header = Properties.Resources.ColumnHoliday;
-            cols[1].Header = Properties.Resources.ColumnDate;
-            cols[2].Header = Properties.Resources.ColumnDayOfWeek;
-            cols[3].Header = Properties.Resources.ColumnClockIn;
-            cols[4].Header = Properties.Resources.ColumnClockOut;
-            cols[5].Header = Properties.Resources.ColumnActualHours;
-            cols[6].Header = Properties.Resources.ColumnOvertime;
-            cols[7].Header = Properties.Resources.ColumnRemarks;
+            cols[(int)WorkDayItem.Columns.Holiday].Header = Properties.Resources.ColumnHoliday;
+            cols[(int)WorkDayItem.Columns.Date].Header = Properties.Resources.ColumnDate;
+            cols[(int)WorkDayItem.Columns.DayOfWeek].Header = Properties.Resources.ColumnDayOfWeek;
+            cols[(int)WorkDayItem.Columns.StartTime].Header = Properties.Resources.ColumnClockIn;
+            cols[(int)WorkDayItem.Columns.EndTime].Header = Properties.Resources.ColumnClockOut;
+            cols[(int)WorkDayItem.Columns.ActualHours].Header = Properties.Resources.ColumnActualHours;
+            cols[(int)WorkDayItem.Columns.Overtime].Header = Properties.Resources.ColumnOvertime;
+            cols[(int)WorkDayItem.Columns.Remarks].Header = Properties.Resources.ColumnRemarks;
             // Localized headers can be wider than the XAML widths, so columns are widened to fit
             // them.
             EnsureHeaderTextFits();
@@ -219,10 +217,10 @@ namespace EventLogTimesheet
             double totalLeft = 0;
             // Sums the widths of columns 0–4 to find the left edge of the worked-hours column, so
             // the totals line up under columns 5 and 6.
-            for (int i = 0; i <= 4; i++) // 0: 休 1: 年月日 2: 曜日 3: 出勤 4: 退勤
+            for (int i = 0; i <= (int)WorkDayItem.Columns.EndTime; i++)
             { totalLeft += dataGrid.Columns[i].ActualWidth; }
-            double totalJitsudoWidth = dataGrid.Columns[5].ActualWidth;  // 実働
-            double totalZangyoWidth = dataGrid.Columns[6].ActualWidth;   // 残業
+            double totalJitsudoWidth = dataGrid.Columns[(int)WorkDayItem.Columns.ActualHours].ActualWidth;
+            double totalZangyoWidth = dataGrid.Columns[(int)WorkDayItem.Columns.Overtime].ActualWidth;
             // One pixel for the grid line on the left edge.
             double offset = 1;                                   // 罫線
 
